@@ -178,8 +178,8 @@ namespace TormeRa.Readers
                 }
 
                 // Hrefs are URL-encoded in the package, so for example "ch%201.xhtml" must become
-                // "ch 1.xhtml" before the zip lookup.
-                var decodedHref = WebUtility.UrlDecode(href);
+                // "ch 1.xhtml" before the zip lookup. A '+' stays a '+' ("c++.xhtml").
+                var decodedHref = Uri.UnescapeDataString(href);
                 var path = CombineZipPath(basePath, decodedHref);
                 manifest[id] = new ManifestItem(path, mediaType);
             }

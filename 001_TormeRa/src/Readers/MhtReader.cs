@@ -16,6 +16,15 @@ namespace TormeRa.Readers
     {
         private readonly Action<string, string> _logError;
 
+        /// <summary>
+        /// GBK, GB2312, Big5 and the other code pages that saved pages declare are only available
+        /// once the code-page provider is registered.
+        /// </summary>
+        static MhtReader()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public MhtReader(Action<string, string> logError)
         {
             _logError = logError;

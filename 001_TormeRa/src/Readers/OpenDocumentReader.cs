@@ -71,7 +71,8 @@ namespace TormeRa.Readers
                     var xdoc = LoadContent(stream);
                     
                     // ODF uses various namespaces, but we can often just match LocalNames for basic text
-                    // Paragraphs and headings: <text:p> and <text:h>
+                    // Paragraphs and headings: <text:p> and <text:h>. Table cells hold their text in
+                    // <text:p> too, so they are read here, once, in document order.
                     var paragraphs = xdoc.Descendants().Where(e => e.Name.LocalName == "p" || e.Name.LocalName == "h");
 
                     foreach (var p in paragraphs)
@@ -80,19 +81,6 @@ namespace TormeRa.Readers
                         if (!string.IsNullOrWhiteSpace(paraText))
                         {
                             sb.AppendLine(paraText);
-                        }
-                    }
-
-                    // Also extract text from tables in text documents: <table:table> -> <table:table-row> -> <table:table-cell>
-                    var cells = xdoc.Descendants().Where(e => e.Name.LocalName == "table-cell");
-                    // Cell text is appended space-separated after all paragraphs, so table content
-                    // ends up on one trailing run of text.
-                    foreach (var cell in cells)
-                    {
-                        string cellText = GetTextFromElement(cell);
-                        if (!string.IsNullOrWhiteSpace(cellText))
-                        {
-                            sb.Append(cellText + " ");
                         }
                     }
                 }
