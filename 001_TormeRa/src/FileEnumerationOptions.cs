@@ -38,6 +38,11 @@ namespace TormeRa
             public string VideoFileExtensions { get; set; }
             public string ImageFileExtensions { get; set; }
 
+            /// <summary>The audio, video and image lists used while no custom list is set.</summary>
+            public const string DefaultAudioFileExtensions = " .aa .aax .aac .aiff .ape .dsf .flac .m4a .m4b .m4p .mp3 .mpc .mpp .ogg .oga .wav .wma .wv .webm ";
+            public const string DefaultVideoFileExtensions = " .mkv .ogv .avi .wmv .asf .mp4 .m4p .m4v .mpeg .mpg .mpe .mpv .mpg .m2v ";
+            public const string DefaultImageFileExtensions = " .jpg .jpeg .jpe .jfif .png .gif .bmp .tif .tiff .webp .ico .psd .pcx .cr2 .nef .arw .rw2 ";
+
             /// <summary>
             /// Builds a space-separated extension list such as " .txt .html .pdf "; leading and
             /// trailing spaces keep the tokens separable when groups are concatenated.
@@ -49,9 +54,9 @@ namespace TormeRa
                 // A null custom list falls back to these defaults; an empty string yields no text
                 // extensions at all.
                 var textFileExtensions = TextFileExtensions ?? " .txt .html .htm .c .cpp .h .java .jsp .xml .json .php .properties .pl .plx .log .config .tex .sql .css .py .cs .asp .sh .vb .rb .ts .js .swift .go .kt .groovy .for .t .xaml .csv .tmx .srt .sub .vtt .dfxp .ini .md .adoc .mbox .ahk .xsl .lua .dat .bat .com .vbs .ps1 .linq .ldt .ies .ino .text .url .xhtml .shtm .shtml .htc .htt .wml .wmls .sct .iis .ksh .csh .tcsh .zsh .wsc .aspx .asmx .cc .cxx .def .dsp .idl .m .mak .mk .vcproj .dsw .rgs .wsdl .csproj .vbdproj .vbproj .sln .rc .vdproj .vddproj .vdp .vjsprj .vspscc .vsscc .vssscc .vssettings .vstemplate .el .f .for .f77 .f90 .etx .latex .texi .texinfo .tsv .tab .hh .hpp .hxx .manifest .jav .list .properties .zul .pas .p .xslt .asc .ans .lst .acgi .asax .ascx .asm .axs .odl .wcm .bas .vb .s .src .cfg .dif .awk .dpr .cgi .db .inc .clw .def .int .equ .jrxml .sty .cls .bib .cls .aux .bbl .bst ";
-                var audioFileExtensions = AudioFileExtensions ?? " .aa .aax .aac .aiff .ape .dsf .flac .m4a .m4b .m4p .mp3 .mpc .mpp .ogg .oga .wav .wma .wv .webm ";
-                var videoFileExtensions = VideoFileExtensions ?? " .mkv .ogv .avi .wmv .asf .mp4 .m4p .m4v .mpeg .mpg .mpe .mpv .mpg .m2v ";
-                var imageFileExtensions = ImageFileExtensions ?? " .jpg .jpeg .jpe .jfif .png .gif .bmp .tif .tiff .webp .ico .psd .pcx .cr2 .nef .arw .rw2 ";
+                var audioFileExtensions = AudioFileExtensions ?? DefaultAudioFileExtensions;
+                var videoFileExtensions = VideoFileExtensions ?? DefaultVideoFileExtensions;
+                var imageFileExtensions = ImageFileExtensions ?? DefaultImageFileExtensions;
 
                 // MHT files are added with the text group even when a custom text list replaces
                 // the defaults.
