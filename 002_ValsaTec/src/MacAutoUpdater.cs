@@ -171,6 +171,13 @@ namespace ValsaTec
         public VelopackAsset? Update { get; }
         public UpdateInfo? UpdateInfo { get; }
 
+        /// <summary>
+        /// The download reports no progress, so the install dialog moves its bar over this
+        /// estimate: the package size at about 2 MB per second, and at least 10 seconds.
+        /// </summary>
+        public TimeSpan EstimatedDownloadDuration =>
+            TimeSpan.FromSeconds(Math.Max(10, (Update?.Size ?? 0) / (2.0 * 1024 * 1024)));
+
         public static MacUpdateCheckResult NoUpdate() => new(MacUpdateCheckStatus.NoUpdate);
 
         public static MacUpdateCheckResult NotConfigured() => new(MacUpdateCheckStatus.NotConfigured);

@@ -23,11 +23,7 @@ using Devolutions.AvaloniaTheme.MacOS;
 using DiagnosticsProcess = System.Diagnostics.Process;
 using TormeRa;
 using TormeRa.Core.Localization;
-using TormeRa.LicenseProvider;
 using TormeRa.Licensing;
-using TormeRa.Core.Settings;
-using TormeRa.Core.Startup;
-using TormeRa.Core.Deployment;
 
 namespace ValsaTec;
 
@@ -144,9 +140,9 @@ public partial class MainWindow : Window
 
         using (ILockedFramebuffer framebuffer = target.Lock())
         {
-            // Copies the source into the target as premultiplied pixels. The loop reads alpha from
-            // this buffer, so the copy has to come first.
-            source.CopyPixels(framebuffer, AlphaFormat.Premul);
+            // Copies the source into the target, converted to the framebuffer's premultiplied
+            // format. The loop reads alpha from this buffer, so the copy has to come first.
+            source.CopyPixels(framebuffer);
 
             int stride = framebuffer.RowBytes;
             int byteCount = stride * framebuffer.Size.Height;
@@ -218,7 +214,7 @@ public partial class MainWindow : Window
             _storedLicense = new StoredLicense();
             _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasValidPaidLicense: false);
             ApplyLicenseState(isFullVersion: false);
-            RefreshAppStoreProEntitlementAsync(showStatusWhenLicensed: false, applyLicenseState: true);
+            RefreshAppStoreProEntitlementAsync(showErrors: false, refreshHome: true);
             return;
         }
 

@@ -10,7 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using TormeRa.Core.Previewing;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -281,7 +280,7 @@ public partial class MainWindow : Window
             int tabIndex = i;
             var button = new Button
             {
-                Content = CreateTextIconContent(tabSpecs[i].Item1, tabSpecs[i].Item2),
+                Content = new ToolbarState { DarkTabs = darkTabs }.Build(tabSpecs[i].Item1, tabSpecs[i].Item2),
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center
             };
@@ -312,7 +311,7 @@ public partial class MainWindow : Window
     /// </summary>
     internal static Control CreateStandardPreferencesPage(
         bool centerVertically,
-        Control[] rows)
+        params Control[] rows)
     {
         var page = new StackPanel
         {
@@ -358,8 +357,8 @@ public partial class MainWindow : Window
 
     internal static Grid CreateStandardPreferencesRow(string label, Control control)
     {
-        var row = CreatePreferencesRowBase();
-        row.Children.Add(CreatePreferencesLabel(label));
+        var row = BuildSettingRow();
+        row.Children.Add(BuildSettingLabel(label));
         row.Children.Add(control);
         // The control goes in column 1, and the label stays in the default column 0.
         Grid.SetColumn(control, 1);

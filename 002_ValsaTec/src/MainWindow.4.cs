@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         };
         content.Children.Add(new Avalonia.Controls.Image
         {
-            Source = AppIcon.CreateBitmap(),
+            Source = LoadAppIconBitmap(),
             Width = 64,
             Height = 64,
             Stretch = Stretch.Uniform,
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
                     _storedLicense = _licenseService.LoadStoredLicense();
                     // Success switches evaluation to the licensed path. The trial evaluator is
                     // replaced instead of re-run, so a stale trial mode cannot survive activation.
-                    _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasLicense: true);
+                    _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasValidPaidLicense: true);
                     ApplyLicenseState(true);
                     if (!string.IsNullOrWhiteSpace(result.DiagnosticMessage))
                     {
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
             };
             content.Children.Add(new Avalonia.Controls.Image
             {
-                Source = AppIcon.CreateBitmap(),
+                Source = LoadAppIconBitmap(),
                 Width = 76,
                 Height = 76,
                 Stretch = Stretch.Uniform,
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
             // is never shown here and never revokes an existing license.
             if (result.IsActive)
             {
-                _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasLicense: true);
+                _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasValidPaidLicense: true);
                 ApplyLicenseState(true);
                 if (refreshHome)
                 {
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
             // carries its own message.
             if (result.IsActive)
             {
-                _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasLicense: true);
+                _trialEvaluation = new DisabledTrialEvaluator().Evaluate(hasValidPaidLicense: true);
                 ApplyLicenseState(true);
                 DisplayHome();
                 // The dialog closes before the awaited thank-you message, so the message is not

@@ -23,7 +23,6 @@ using System.Text.Json;
 using Semi.Avalonia;
 using Newtonsoft.Json.Linq;
 using Avalonia.Media.Imaging;
-using ValsaTec.Services;
 using System.Security.Cryptography;
 using Avalonia.Controls.Primitives;
 
@@ -38,7 +37,7 @@ internal static class PlatformProfile
 
 public partial class MainWindow : Window
 {
-    private async void SearchButton_Click(object? sender, RoutedEventArgs e)
+    private async void OnSearchClick(object? sender, RoutedEventArgs e)
     {
         string searchedWords = _textSearchTerms.Text ?? "";
         // The imported keyword state is kept only when that mode is active. Otherwise stale
@@ -127,123 +126,17 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<bool> TryLoadCachedFolderIndexAsync(string folderPath, CancellationToken token)
+    /// <summary>
+    /// Records the folder at the top of the recent folders with its cache key, file count and the
+    /// settings its text was read with, in format version 6, then saves the settings.
+    /// </summary>
+    private void UpdateRecentFolderCacheInfo(string folderPath, string cacheKey, int fileCount, long totalBytes)
     {
-        var recentFolder = FindRecentFolder(folderPath);
-        // Any difference between the stored entry and the current settings rejects the cache, so
-        // the folder is read from disk again. This covers the subfolder flag, every file-type
-        // switch, both size limits and the license state. The format version must equal the 6 that
-        // SaveFolderIndexAsync stores. Any new setting that changes which files are read needs a
-        // check here and a matching value in the save path.
-        if (recentFolder == null ||
-            string.IsNullOrWhiteSpace(recentFolder.CacheKey) ||
-            recentFolder.CacheFormatVersion != 6 ||
-            recentFolder.IncludeSubfolders != (_checkIncludeSubfolders?.IsChecked == true) ||
-            recentFolder.IncludeTextFiles != _appSettings.IncludeTextFiles ||
-            recentFolder.IncludeRtfFiles != _appSettings.IncludeRtfFiles ||
-            recentFolder.IncludeDocFiles != _appSettings.IncludeDocFiles ||
-            recentFolder.IncludeDocxFiles != _appSettings.IncludeDocxFiles ||
-            recentFolder.IncludeXlsFiles != _appSettings.IncludeXlsFiles ||
-            recentFolder.IncludeXlsxFiles != _appSettings.IncludeXlsxFiles ||
-            recentFolder.IncludePptFiles != _appSettings.IncludePptFiles ||
-            recentFolder.IncludePptxFiles != _appSettings.IncludePptxFiles ||
-            recentFolder.IncludeOdtFiles != _appSettings.IncludeOdtFiles ||
-            recentFolder.IncludeOdsFiles != _appSettings.IncludeOdsFiles ||
-            recentFolder.IncludeWpdFiles != _appSettings.IncludeWpdFiles ||
-            recentFolder.IncludePdfFiles != _appSettings.IncludePdfFiles ||
-            recentFolder.IncludeWordFiles != _appSettings.IncludeWordFiles ||
-            recentFolder.IncludeEmailFiles != _appSettings.IncludeEmailFiles ||
-            recentFolder.IncludeEpubFiles != _appSettings.IncludeEpubFiles ||
-            recentFolder.IncludeWpsWriterFiles != _appSettings.IncludeWpsWriterFiles ||
-            recentFolder.IncludeWpsSpreadsheetFiles != _appSettings.IncludeWpsSpreadsheetFiles ||
-            recentFolder.IncludeWpsPresentationFiles != _appSettings.IncludeWpsPresentationFiles ||
-            recentFolder.IncludeOfdFiles != _appSettings.IncludeOfdFiles ||
-            recentFolder.IncludeXmindFiles != _appSettings.IncludeXmindFiles ||
-            recentFolder.IncludeCnkiFiles != _appSettings.IncludeCnkiFiles ||
-            recentFolder.IncludeAudioFiles != _appSettings.IncludeAudioFiles ||
-            recentFolder.IncludeVideoFiles != _appSettings.IncludeVideoFiles ||
-            recentFolder.IncludeImageFiles != _appSettings.IncludeImageFiles ||
-            recentFolder.IncludeMediaFiles != _appSettings.IncludeMediaFiles ||
-            recentFolder.MaxFileSizeMb != _appSettings.MaxFileSizeMb ||
-            recentFolder.MaxPdfSizeMb != _appSettings.MaxPdfSizeMb ||
-            recentFolder.FreeLimitMetadataVersion < 1 ||
-            recentFolder.CachedAsFreeVersion != (appLicense == 0))
+        if (string.IsNullOrWhiteSpace(folderPath) || _settingsService == null)
         {
-            return false;
+            return;
         }
 
-        // The check is repeated before the disk work, so a cancel during the checks above stops
-        // before any file is touched.
-        token.ThrowIfCancellationRequested();
-        if (!File.Exists(_folderCacheService!.GetCacheFilePath(_cacheDirectory, recentFolder.CacheKey)))
-        {
-            return false;
-        }
-
-        string largeText = L("AvaloniaLoadingCachedTextFrom", folderPath);
-        string smallText = L("AvaloniaLoadingCachedText");
-        ShowProgressUi(largeText, 0, smallText, isIndeterminate: true);
-        UpdateCurrentHistoryProgress(largeText, 0, smallText, true, false);
-        UpdateStatus(L("AvaloniaLoadingCachedTextFrom", folderPath));
-        var loadStopwatch = Stopwatch.StartNew();
-        var loadResult = await Task.Run(() => TryLoadCachedFolderIndex(folderPath, recentFolder, token), token);
-        loadStopwatch.Stop();
-        // The background load may finish after the user cancels. Checking again keeps a stale
-        // result out of App.dicFiles.
-        token.ThrowIfCancellationRequested();
-        _fileLoadingProgress.IsIndeterminate = false;
-        if (!string.IsNullOrWhiteSpace(loadResult.LogMessage))
-        {
-            LogToFile(loadResult.LogMessage);
-        }
-        if (loadResult.DeleteCache)
-        {
-            // The loader can ask for the cache to be removed. This happens even when nothing was
-            // loaded, so a bad file is not tried again next time.
-            DeleteFolderCache(folderPath);
-        }
-        if (!loadResult.Loaded)
-        {
-            return false;
-        }
-
-        // The list is replaced only after a successful load, so a failed load leaves the current
-        // files in place.
-        App.dicFiles.Clear();
-        App.dicFiles.AddRange(loadResult.Files);
-        // Older entries may store 0 here. In that case the loaded file count is used as the
-        // enumerated total.
-        int totalEnumeratedCount = recentFolder.TotalEnumeratedFilesCount > 0
-            ? recentFolder.TotalEnumeratedFilesCount
-            : loadResult.Files.Count;
-        fileLoader.SetCachedFolderState(
-            loadResult.Files.Count,
-            totalEnumeratedCount,
-            recentFolder.MaxFilesReached,
-            isFreeVersionLimitReached: appLicense == 0 && recentFolder.FreeVersionLimitReached,
-            FormatElapsedTime(loadStopwatch.Elapsed));
-        RefreshRecentFoldersCombo(folderPath);
-        return true;
-    }
-
-    private async Task<bool> SaveFolderIndexAsync(string folderPath, CancellationToken token)
-    {
-        if (string.IsNullOrWhiteSpace(folderPath) || _folderCacheService == null || _settingsService == null)
-        {
-            return false;
-        }
-
-        string cacheKey = FindRecentFolder(folderPath)?.CacheKey;
-        if (string.IsNullOrWhiteSpace(cacheKey))
-        {
-            // A new key is made only when this folder has no entry yet. An existing folder keeps
-            // its key, so the old cache file is overwritten instead of left behind.
-            cacheKey = FolderCacheIndex.CreateCacheKey(DateTime.Now);
-        }
-
-        // The list is copied so the background save gets a stable set even if App.dicFiles is
-        // refilled during the save.
-        var filesSnapshot = App.dicFiles.ToList();
         bool includeSubfolders = _checkIncludeSubfolders?.IsChecked == true;
         bool includeTextFiles = _appSettings.IncludeTextFiles;
         bool includeRtfFiles = _appSettings.IncludeRtfFiles;
@@ -272,118 +165,50 @@ public partial class MainWindow : Window
         bool includeMediaFiles = _appSettings.IncludeMediaFiles;
         int maxFileSizeMb = _appSettings.MaxFileSizeMb;
         int maxPdfSizeMb = _appSettings.MaxPdfSizeMb;
-        int savedFilesCount = filesSnapshot.Count;
+        int savedFilesCount = fileCount;
 
-        try
-        {
-            // The total is never smaller than the saved count. If the loader's count is behind,
-            // for example 0 against 120 saved files, the counter still shows 120 of 120.
-            string largeText = BuildFilesCounterText(savedFilesCount, Math.Max(fileLoader.filesCount, savedFilesCount));
-            ShowProgressUi(L("AvaloniaSavingCachedText"), 100, largeText, isIndeterminate: true);
-            UpdateCurrentHistoryProgress(L("AvaloniaSavingCachedText"), 100, largeText, true, false);
-            // Everything the lambda reads is copied into locals first, so the background save
-            // never touches _appSettings or the checkbox while the user changes them.
-            await Task.Run(() => _folderCacheService!.Save(_cacheDirectory, cacheKey, folderPath, new FolderCacheIndex
-            {
-                IncludeSubfolders = includeSubfolders,
-                IncludeTextFiles = includeTextFiles,
-                IncludeRtfFiles = includeRtfFiles,
-                IncludeDocFiles = includeDocFiles,
-                IncludeDocxFiles = includeDocxFiles,
-                IncludeXlsFiles = includeXlsFiles,
-                IncludeXlsxFiles = includeXlsxFiles,
-                IncludePptFiles = includePptFiles,
-                IncludePptxFiles = includePptxFiles,
-                IncludeOdtFiles = includeOdtFiles,
-                IncludeOdsFiles = includeOdsFiles,
-                IncludeWpdFiles = includeWpdFiles,
-                IncludePdfFiles = includePdfFiles,
-                IncludeWordFiles = includeWordFiles,
-                IncludeEmailFiles = includeEmailFiles,
-                IncludeEpubFiles = includeEpubFiles,
-                IncludeWpsWriterFiles = includeWpsWriterFiles,
-                IncludeWpsSpreadsheetFiles = includeWpsSpreadsheetFiles,
-                IncludeWpsPresentationFiles = includeWpsPresentationFiles,
-                IncludeOfdFiles = includeOfdFiles,
-                IncludeXmindFiles = includeXmindFiles,
-                IncludeCnkiFiles = includeCnkiFiles,
-                IncludeAudioFiles = includeAudioFiles,
-                IncludeVideoFiles = includeVideoFiles,
-                IncludeImageFiles = includeImageFiles,
-                IncludeMediaFiles = includeMediaFiles,
-                MaxFileSizeMb = maxFileSizeMb,
-                MaxPdfSizeMb = maxPdfSizeMb,
-                FreeLimitMetadataVersion = FolderCacheIndex.CurrentFreeLimitMetadataVersion,
-                CachedAsFreeVersion = appLicense == 0,
-                FreeVersionLimitReached = fileLoader.isFreeVersionLimitReached,
-                MaxFilesReached = fileLoader.MaxFilesReached == StatusMaxFilesReached,
-                TotalEnumeratedFilesCount = Math.Max(fileLoader.filesCount, savedFilesCount),
-                Files = filesSnapshot
-            }), token);
-            token.ThrowIfCancellationRequested();
-            // This records the same settings written into the cache file, plus format version 6.
-            // The checks in TryLoadCachedFolderIndexAsync compare against this record. If the two
-            // paths disagree, every later load will miss the cache.
-            _settingsService!.AddOrUpdateRecentFolder(
-                _appSettings,
-                folderPath,
-                cacheKey,
-                savedFilesCount,
-                includeSubfolders,
-                includeTextFiles,
-                includeRtfFiles,
-                includeDocFiles,
-                includeDocxFiles,
-                includeXlsFiles,
-                includeXlsxFiles,
-                includePptFiles,
-                includePptxFiles,
-                includeOdtFiles,
-                includeOdsFiles,
-                includeWpdFiles,
-                includePdfFiles,
-                includeWordFiles,
-                includeEmailFiles,
-                includeEpubFiles,
-                includeWpsWriterFiles,
-                includeWpsSpreadsheetFiles,
-                includeWpsPresentationFiles,
-                includeOfdFiles,
-                includeXmindFiles,
-                includeCnkiFiles,
-                includeAudioFiles,
-                includeVideoFiles,
-                includeImageFiles,
-                includeMediaFiles,
-                maxFileSizeMb,
-                maxPdfSizeMb,
-                6,
-                appLicense == 0,
-                fileLoader.isFreeVersionLimitReached,
-                fileLoader.MaxFilesReached == 1,
-                Math.Max(fileLoader.filesCount, savedFilesCount),
-                GetSecurityScopedBookmarkId(folderPath));
-            _settingsService.Save(_appSettings);
-            return true;
-        }
-        catch (OperationCanceledException)
-        {
-            // Cancellation is passed to the caller and does not count as a failed save, so the
-            // cache file is not deleted here.
-            throw;
-        }
-        catch (OutOfMemoryException ex)
-        {
-            LogToFile("Could not save folder cache for " + folderPath + " because memory was exhausted: " + ex.Message);
-            // A partly written cache file is removed so the next load does not try to read it.
-            TryDeleteCacheFile(cacheKey);
-            return false;
-        }
-        catch (Exception ex)
-        {
-            LogToFile("Could not save folder cache for " + folderPath + ": " + ex.Message);
-            TryDeleteCacheFile(cacheKey);
-            return false;
-        }
+        // TryLoadFolderFromCacheAsync loads the cache only for an entry with this cache key, a
+        // file count and format version 6.
+        _settingsService!.AddOrUpdateRecentFolder(
+            _appSettings,
+            folderPath,
+            cacheKey,
+            savedFilesCount,
+            includeSubfolders,
+            includeTextFiles,
+            includeRtfFiles,
+            includeDocFiles,
+            includeDocxFiles,
+            includeXlsFiles,
+            includeXlsxFiles,
+            includePptFiles,
+            includePptxFiles,
+            includeOdtFiles,
+            includeOdsFiles,
+            includeWpdFiles,
+            includePdfFiles,
+            includeWordFiles,
+            includeEmailFiles,
+            includeEpubFiles,
+            includeWpsWriterFiles,
+            includeWpsSpreadsheetFiles,
+            includeWpsPresentationFiles,
+            includeOfdFiles,
+            includeXmindFiles,
+            includeCnkiFiles,
+            includeAudioFiles,
+            includeVideoFiles,
+            includeImageFiles,
+            includeMediaFiles,
+            maxFileSizeMb,
+            maxPdfSizeMb,
+            6,
+            appLicense == 0,
+            fileLoader.isFreeVersionLimitReached,
+            fileLoader.MaxFilesReached == 1,
+            Math.Max(fileLoader.filesCount, savedFilesCount),
+            GetSecurityScopedBookmarkId(folderPath));
+        _settingsService.Save(_appSettings);
+        LogToFile($"Saved {fileCount} files ({totalBytes} bytes) to the cache of {folderPath}.");
     }
 }

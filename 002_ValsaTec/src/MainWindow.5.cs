@@ -302,7 +302,7 @@ namespace ValsaTec
                 Width = 290,
                 RenderTransform = new Avalonia.Media.TranslateTransform(-5, 0),
                 ItemsSource = languages,
-                SelectedItem = languages.FirstOrDefault(language => language.Code == _appSettings.Language) ?? languages.First()
+                SelectedItem = languages.FirstOrDefault(language => language.Code == _appSettings.LanguageCode) ?? languages.First()
             };
 
             // These heights are indexed by tab: general, file types, export. The file types tab is
@@ -326,20 +326,20 @@ namespace ValsaTec
             };
             AppIcon.ApplyTo(dialog);
             ApplyPlatformDialogBackground(dialog);
-            var appearanceRow = CreateLabeledControl(L("AvaloniaAppearance") + ":", appearanceCombo);
+            var appearanceRow = CreateStandardPreferencesRow(L("AvaloniaAppearance") + ":", appearanceCombo);
             appearanceRow.IsVisible = showAppearance;
-            var generalContent = CreatePreferenceAreaPanel(true,
-                CreateLabeledControl(L("AvaloniaPreferencesLanguage") + ":", languageCombo),
-                CreateVerticalSpacer(12),
+            var generalContent = CreateStandardPreferencesPage(true,
+                CreateStandardPreferencesRow(L("AvaloniaPreferencesLanguage") + ":", languageCombo),
+                CreatePreferencesSpacer(12),
                 appearanceRow,
-                CreateNumericRow(L("AvaloniaMaxFileSize"), maxFileSize, L("AvaloniaMb")),
-                CreateNumericRow(L("AvaloniaMaxPdfSize"), maxPdfSize, L("AvaloniaMb")),
-                CreateNumericRow(L("AvaloniaResultsPerFile"), resultsPerFile, string.Empty),
-                CreateNumericRow(L("AvaloniaFoldersToSave"), foldersToSave, L("AvaloniaFolders")),
-                CreateNumericRow(L("AvaloniaSingleFileTimeout"), singleFileTimeout, L("AvaloniaSeconds")),
-                CreateAreaCheckRow(searchFileNamesCheck),
-                CreateAreaCheckRow(reloadLastFolderCheck),
-                CreateAreaCheckRow(logCheck));
+                CreateNumberRow(L("AvaloniaMaxFileSize"), maxFileSize, L("AvaloniaMb")),
+                CreateNumberRow(L("AvaloniaMaxPdfSize"), maxPdfSize, L("AvaloniaMb")),
+                CreateNumberRow(L("AvaloniaResultsPerFile"), resultsPerFile, string.Empty),
+                CreateNumberRow(L("AvaloniaFoldersToSave"), foldersToSave, L("AvaloniaFolders")),
+                CreateNumberRow(L("AvaloniaSingleFileTimeout"), singleFileTimeout, L("AvaloniaSeconds")),
+                BuildSettingRow(searchFileNamesCheck),
+                BuildSettingRow(reloadLastFolderCheck),
+                BuildSettingRow(logCheck));
             var fileTypeList = new StackPanel
             {
                 Width = 520,
@@ -386,16 +386,16 @@ namespace ValsaTec
                 Content = fileTypeList,
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
             };
-            var exportContent = CreatePreferenceAreaPanel(false,
-                CreateLabeledControl(L("AvaloniaColumnSeparator"), separatorBox),
-                CreateAreaCheckRow(quotesCheck));
+            var exportContent = CreateStandardPreferencesPage(false,
+                CreateStandardPreferencesRow(L("AvaloniaColumnSeparator"), separatorBox),
+                BuildSettingRow(quotesCheck));
             var contentHost = new ContentControl
             {
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 VerticalContentAlignment = VerticalAlignment.Stretch
             };
             var tabButtons = new List<Button>();
-            var categoryBar = CreatePreferenceCategoryBar(tabButtons, ShowTabContent);
+            var categoryBar = CreatePreferencesTabHeader(tabButtons, ShowTabContent);
             if (useLinuxCommitButtons)
             {
                 WirePreferenceChanges();
@@ -460,6 +460,8 @@ namespace ValsaTec
             // the dialog stays open.
             void CommitPreferencesDialog()
             {
+                var previousAppearance = _appSettings.Appearance;
+                var previousLanguageCode = _appSettings.LanguageCode;
                 // DecimalToInt falls back when a NumericUpDown is cleared and its Value is null.
                 // For example, an empty results box commits 10.
                 _appSettings.MaxFileSizeMb = DecimalToInt(maxFileSize.Value, 100);
@@ -499,14 +501,15 @@ namespace ValsaTec
                 // If nothing is selected, Appearance falls back to light and Language falls back
                 // to the shared default code.
                 _appSettings.Appearance = (appearanceCombo.SelectedItem as AppearanceOption)?.Value ?? AppearanceLight;
-                _appSettings.Language = (languageCombo.SelectedItem as SupportedLanguage)?.Code
+                _appSettings.LanguageCode = (languageCombo.SelectedItem as SupportedLanguage)?.Code
                     ?? SharedLocalizationManager.DefaultLanguageCode;
                 // Appearance and language are applied before ApplyLocalization and the save. This
                 // way the main window's text is rebuilt for the newly chosen language.
-                ApplyAppearance(_appSettings.Appearance);
-                AvaloniaLocalizationManager.Initialize(_appSettings.Language);
+                ApplyConfiguredThemeVariant();
+                SharedLocalizationManager.Configure(_appSettings.LanguageCode);
                 ApplyLocalization();
-                SaveSettings();
+                SaveSearchSettings();
+                _ = PromptRestartIfChangedAsync(previousAppearance, previousLanguageCode);
                 // Clearing the flag does not disable the Apply button here. The button's state is
                 // refreshed the next time UpdateLinuxApplyState runs.
                 linuxPreferencesDirty = false;

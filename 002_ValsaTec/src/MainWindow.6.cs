@@ -135,9 +135,9 @@ namespace ValsaTec
         /// <summary>
         /// Builds the whole window in code. Every named control is registered in one NameScope,
         /// which is attached to the window and completed only after all registrations, so lookups
-        /// by name see every control.
+        /// by name see every control. InitializeComponent calls it after loading the window's XAML.
         /// </summary>
-        private void InitializeComponent()
+        private void BuildLayout()
         {
             var nameScope = new NameScope();
 

@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Newtonsoft.Json;
 using TormeRa;
 using TormeRa.Licensing;
-using TormeRa.Services;
 using ValsaTec;
 using System;
 using System.Collections.Generic;
@@ -117,6 +116,7 @@ namespace ValsaTec
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);
+            BuildLayout();
             _textSearchTerms = this.FindControl<TextBox>("TextBoxSearchText");
             _btnSearch = this.FindControl<Button>("BtnSearch");
             _btnBrowse = this.FindControl<Button>("BtnBrowse");

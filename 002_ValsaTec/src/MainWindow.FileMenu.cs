@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform;
 using TormeRa.Core.Localization;
-using Constants = TormeRa.App.AppConstants;
 
 namespace ValsaTec
 {
@@ -565,20 +564,20 @@ namespace ValsaTec
             // uses icons that match the theme.
             classSearchText.UseDarkFileIcons = dark;
 
-            var appBackground = Themes.TormeRaThemePalette.WindowBackground(dark);
-            var toolBackground = Themes.TormeRaThemePalette.ToolbarBackground(dark);
-            var panelBackground = Themes.TormeRaThemePalette.PanelBackground(dark);
-            var contentBackground = Themes.TormeRaThemePalette.ContentBackground(dark);
-            var contextHeaderBackground = Themes.TormeRaThemePalette.ToolbarBackground(dark);
-            var borderBrush = Themes.TormeRaThemePalette.Border(dark);
-            var contextBorderBrush = Themes.TormeRaThemePalette.ContextBorder(dark);
-            var splitterBrush = Themes.TormeRaThemePalette.Splitter(dark);
-            var primaryText = Themes.TormeRaThemePalette.PrimaryText(dark);
-            var secondaryText = Themes.TormeRaThemePalette.SecondaryText(dark);
-            var inputBackground = Themes.TormeRaThemePalette.InputBackground(dark);
-            var inputBorder = Themes.TormeRaThemePalette.InputBorder(dark);
-            var progressTrack = Themes.TormeRaThemePalette.ProgressTrack(dark);
-            var progressAccent = Themes.TormeRaThemePalette.ProgressAccent(dark);
+            var appBackground = TormeRaThemePalette.WindowBackground(dark);
+            var toolBackground = TormeRaThemePalette.ToolbarBackground(dark);
+            var panelBackground = TormeRaThemePalette.PanelBackground(dark);
+            var contentBackground = TormeRaThemePalette.ContentBackground(dark);
+            var contextHeaderBackground = TormeRaThemePalette.ToolbarBackground(dark);
+            var borderBrush = TormeRaThemePalette.Border(dark);
+            var contextBorderBrush = TormeRaThemePalette.ContextBorder(dark);
+            var splitterBrush = TormeRaThemePalette.Splitter(dark);
+            var primaryText = TormeRaThemePalette.PrimaryText(dark);
+            var secondaryText = TormeRaThemePalette.SecondaryText(dark);
+            var inputBackground = TormeRaThemePalette.InputBackground(dark);
+            var inputBorder = TormeRaThemePalette.InputBorder(dark);
+            var progressTrack = TormeRaThemePalette.ProgressTrack(dark);
+            var progressAccent = TormeRaThemePalette.ProgressAccent(dark);
 
             Background = appBackground;
 
@@ -670,9 +669,9 @@ namespace ValsaTec
                 StringComparison.OrdinalIgnoreCase);
         }
 
-        private static void SetHtmlPanelDarkTheme(TormeRaHtmlControlCache.ITormeRaHtmlPanel panel, bool dark)
+        private static void SetHtmlPanelDarkTheme(ITormeRaHtmlPanel panel, bool dark)
         {
-            if (panel is TormeRaHtmlControlCache.ITormeRaThemedHtmlPanel themedPanel)
+            if (panel is ITormeRaThemedHtmlPanel themedPanel)
                 themedPanel.SetDarkTheme(dark);
         }
 

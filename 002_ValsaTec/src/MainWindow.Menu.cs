@@ -18,6 +18,7 @@ public partial class MainWindow
     private void AttachEventHandlersSafe()
     {
         if (_btnSearch != null) _btnSearch.Click += OnSearchClick;
+        if (_textSearchTerms != null) _textSearchTerms.KeyDown += OnSearchTextKeyDown;
         if (_btnBrowse != null) _btnBrowse.Click += OnBrowseClick;
         if (_btnReload != null) _btnReload.Click += OnReloadClick;
         if (_btnReloadToolbar != null) _btnReloadToolbar.Click += OnReloadClick;

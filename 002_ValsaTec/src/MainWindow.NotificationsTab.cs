@@ -6,15 +6,11 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using TormeRa;
-using TormeRa.Services;
-using ValsaTec.Presentation;
-using ValsaTec.Services;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ValsaTec.Models;
 
 namespace ValsaTec
 {
@@ -43,8 +39,8 @@ namespace ValsaTec
                 });
             }
 
-            // Calls a two-argument overload with a label string and a control.
-            return BuildSettingRow(label, controlHost);
+            // The label and the control host go into the standard two-column preferences row.
+            return CreateStandardPreferencesRow(label, controlHost);
         }
 
         /// <summary>

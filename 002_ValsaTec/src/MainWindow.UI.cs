@@ -101,7 +101,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await LoadFolderAsync(selectedFolder, refreshUiImmediately: false);
+        await LoadFolderAsync(selectedFolder, reload: false);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                if (linuxResult.Status == LinuxUpdateCheckStatus.NoUpdateAvailable)
+                if (linuxResult.Status == LinuxUpdateCheckStatus.NoUpdate)
                 {
                     await ShowMessage(L("LinuxUpdateLatestVersionMessage", "7.5"), L("UpdateNoUpdateTitle"));
                     UpdateStatus(L("AvaloniaStatusReady"));
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (result.Status == MacUpdateCheckStatus.NoUpdateAvailable)
+            if (result.Status == MacUpdateCheckStatus.NoUpdate)
             {
                 await ShowMessage(L("UpdateLatestVersionMessage"), L("UpdateNoUpdateTitle"));
                 UpdateStatus(L("AvaloniaStatusReady"));
@@ -489,7 +489,8 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    await update.Manager.WaitExitThenApplyUpdatesAsync(
+                    await new MacAutoUpdater().DownloadAsync(update);
+                    update.Manager.WaitExitThenApplyUpdates(
                         update.Update,
                         silent: false,
                         restart: false,

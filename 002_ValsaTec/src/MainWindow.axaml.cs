@@ -12,7 +12,6 @@ using TormeRa.Core;
 using TormeRa.LegacyDocReader;
 using TormeRa.Cache;
 using TormeRa.Licensing;
-using TormeRa.Updates;
 
 namespace ValsaTec
 {

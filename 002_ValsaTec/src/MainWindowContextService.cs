@@ -75,32 +75,30 @@ public partial class MainWindow
             {
                 if (loadResult.DeleteCache)
                 {
-                    LogToFile(loadResult.StatusMessage);
+                    LogToFile(loadResult.LogMessage);
                     DeleteFolderCache(folderPath);
                 }
 
                 if (INDEX_FOLDER_AT_APP_START == 1)
                 {
                     ProgressBarStep(1);
-                    UpdateStatus(loadResult.StatusMessage + " with live progress.");
+                    UpdateStatus(loadResult.LogMessage + " with live progress.");
                     return false;
                 }
 
-                UpdateStatus(loadResult.StatusMessage);
+                UpdateStatus(loadResult.LogMessage);
 
                 return false;
             }
 
             // The cached files replace the whole file list, and earlier results and keywords are
             // cleared so they cannot refer to files that are no longer listed.
-            App.dicFiles = loadResult.CachedFiles;
+            App.dicFiles.Clear();
+            App.dicFiles.AddRange(loadResult.Files);
             searchResult.Clear();
-            globalKeywords.Clear();
             _loadedKeywordsList.Clear();
             ShowLoadedFilesContent();
 
-            FileLoadingState += ":cache_done";
-            fileLoader.FilesProcessedCount = App.dicFiles.Count;
             ProgressBarStep(100);
             CompleteProgressUi(
                 L("AvaloniaProgressFilesReady", new object[] { BuildFilesCounterText(fileLoader.FilesProcessedCount, fileLoader.filesCount) }),
@@ -111,10 +109,6 @@ public partial class MainWindow
                 L("AvaloniaProgressCacheLoaded"),
                 false,
                 true);
-            UpdateStatus("Loading file names");
-
-            await LoadKeywordsFromFileNames();
-
             // Fire-and-forget: the folder counts as loaded without waiting for the index save.
             _ = SaveRecentFolderIndexCacheAsync(folderPath, token);
             return true;
@@ -160,7 +154,7 @@ public partial class MainWindow
             {
                 return CachedFolderLoadResult.NotLoaded(
                     deleteCache: true,
-                    statusMessage: "Cached folder data is not usable for " + folderPath + ". Reloading folder.");
+                    logMessage: "Cached folder data is not usable for " + folderPath + ". Reloading folder.");
             }
 
             return CachedFolderLoadResult.LoadedFromCache(cachedFiles);
@@ -173,7 +167,7 @@ public partial class MainWindow
         {
             return CachedFolderLoadResult.NotLoaded(
                 deleteCache: true,
-                statusMessage: "Could not load cached folder data for " + folderPath + ": " + ex.Message + ". Rebuilding cache.");
+                logMessage: "Could not load cached folder data for " + folderPath + ": " + ex.Message + ". Rebuilding cache.");
         }
     }
 

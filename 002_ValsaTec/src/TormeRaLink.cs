@@ -85,7 +85,9 @@ public sealed class TormeRaLink
         }
 
         // Legacy links use pipe-separated anchors like open|url, show|file|index and function|NAME.
-        return TryParseLegacyPipeLink(href, out link);
+        // Only the program's own actions count, so web links (http, https, mailto) are not taken
+        // for a one-part pipe link.
+        return TryParseLegacyPipeLink(href, out link) && IsKnownInternalAction(link.Action);
     }
 
     public static bool TryConvertLegacyHref(string href, out string convertedHref)

@@ -156,7 +156,7 @@ namespace ValsaTec
 
             _darkTheme = dark;
             Background = dark
-                ? TormeRaThemePalette.Brush(TormeRaThemePalette.Dark.ListBackground)
+                ? TormeRaThemePalette.Brush(TormeRaThemePalette.DarkPanelBackground)
                 : Brushes.White;
 
             // CSS is injected only when the file is written, so a theme change has to regenerate
