@@ -11,6 +11,9 @@ public static class AppConstants
     /// <summary>Environment setting that points the Linux update check at another feed.</summary>
     public const string LinuxUpdateInfoUrlSetting = "TORMERA_UPDATE_URL";
 
+    /// <summary>Environment setting that points licence activation at another server.</summary>
+    public const string LicenseActivationUrlSetting = "TORMERA_ACTIVATION_URL";
+
     public static string DisplayVersion => "7.5";
 
     public static bool IsChinaBuild => false;

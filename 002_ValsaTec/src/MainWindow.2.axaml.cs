@@ -243,6 +243,12 @@ public partial class MainWindow : Window
 
     private string GetLicenseActivationUrl()
     {
+        // The setting points activation at another server, such as the stand-in on this machine.
+        if (Environment.GetEnvironmentVariable(Constants.LicenseActivationUrlSetting) is { Length: > 0 } activationUrl)
+        {
+            return activationUrl;
+        }
+
         return Constants.IsChinaBuild || Constants.IsResellerBuild || IsChineseLanguage()
             ? "https://activation-cn.example/sec_832/sec_process.php"
             : "https://activation.example/sec_832/sec_process.php";

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -29,6 +30,36 @@ public static class TestApp
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
+    }
+
+    /// <summary>Calls one of the window's own members (handlers included) and waits for it.</summary>
+    public static async Task<object> Call(this MainWindow window, string member, params object[] args)
+    {
+        var method = typeof(MainWindow).GetMethod(member, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                     ?? throw new MissingMethodException(nameof(MainWindow), member);
+        var result = method.Invoke(window, args);
+        if (result is Task task)
+        {
+            await task;
+            return task.GetType().GetProperty("Result")?.GetValue(task);
+        }
+
+        return result;
+    }
+
+    public static T Field<T>(this MainWindow window, string name) =>
+        (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(window)!;
+
+    /// <summary>Runs the UI thread's work until the condition holds (handlers that are async void).</summary>
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The window did not finish in time.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
     }
 
     public static ITormeRaHtmlPanel ResultsPanel(this MainWindow window) =>
