@@ -737,6 +737,13 @@ public partial class MainWindow : Window
 
     void OnNewSearchClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        // Imported terms are dropped with the typed words, so the next search starts empty.
+        ClearLoadedKeywordSearchState();
+        if (_textSearchTerms != null)
+        {
+            _textSearchTerms.Text = "";
+            _textSearchTerms.Focus();
+        }
     }
 
     async void OnAddTermsClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -770,6 +777,8 @@ public partial class MainWindow : Window
 
     void OnCutClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        // The result and context panels are read-only, so only the search box gives up text.
+        _textSearchTerms?.Cut();
     }
 
     void OnCopyClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -784,6 +793,7 @@ public partial class MainWindow : Window
 
     void OnPasteClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        _textSearchTerms?.Paste();
     }
 
     void OnSelectAllClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -806,6 +816,9 @@ public partial class MainWindow : Window
 
     async void OnFindClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        // Finding starts in the search box, with its words selected so typing replaces them.
+        _textSearchTerms?.Focus();
+        _textSearchTerms?.SelectAll();
     }
 
     async void OnViewLogClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -129,6 +129,10 @@ public partial class MainWindow
         ApplySettingsToControls();
         DisplayHome();
         UpdateStatus(L("AvaloniaStatusReady"));
+        if (_appSettings.ReloadLastFolderOnStartup && _appSettings.RecentFolders.FirstOrDefault() is { } lastFolder)
+        {
+            _ = LoadFolderAsync(lastFolder.FolderPath, false);
+        }
     }
 
     /// <summary>
