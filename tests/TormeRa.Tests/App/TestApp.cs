@@ -2,6 +2,8 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ValsaTec;
 
@@ -26,6 +28,9 @@ public static class TestApp
     /// <summary>Creates and shows the main window, then lets its Opened work run.</summary>
     public static MainWindow OpenMainWindow()
     {
+        // Each test's window starts as the program does, with the shared file and result lists empty.
+        ValsaTec.App.dicFiles.Clear();
+        ValsaTec.App.searchResult.Clear();
         var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();
@@ -61,6 +66,31 @@ public static class TestApp
             await Task.Delay(20);
         }
     }
+
+    /// <summary>The dialog the window shows on top (message, confirmation, preferences, licence...).</summary>
+    public static async Task<Window> Dialog(this MainWindow window)
+    {
+        await WaitUntil(() => window.OwnedWindows.Count > 0);
+        return window.OwnedWindows[^1];
+    }
+
+    public static string Texts(this Window dialog) =>
+        string.Join("\n", dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+
+    public static void Click(this Window dialog, string buttonText)
+    {
+        var button = dialog.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == buttonText);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static void Click(this MainWindow window, string buttonName)
+    {
+        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static string Status(this MainWindow window) => window.Field<TextBlock>("_statusText").Text ?? "";
 
     public static ITormeRaHtmlPanel ResultsPanel(this MainWindow window) =>
         (ITormeRaHtmlPanel)window.FindControl<ContentControl>("HtmlContentHost")!.Content!;

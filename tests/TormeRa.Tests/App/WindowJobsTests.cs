@@ -1,0 +1,157 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using TormeRa.Core.Localization;
+using ValsaTec;
+
+namespace TormeRa.Tests.App;
+
+public class WindowJobsTests
+{
+    private static string L(string key) => SharedLocalizationManager.GetString(key);
+
+    private static async Task<(MainWindow Window, TempFolder Folder)> LoadedWindow()
+    {
+        var folder = new TempFolder();
+        folder.File("alpha.txt", "The quick brown fox jumps over the lazy dog near the river bank.");
+        folder.File("beta.txt", "A lazy afternoon by the river; no foxes here.");
+        var window = TestApp.OpenMainWindow();
+        await window.Call("LoadFolderAsync", folder.Path, false);
+        return (window, folder);
+    }
+
+    private static async Task Search(MainWindow window, string words)
+    {
+        window.FindControl<TextBox>("TextBoxSearchText")!.Text = words;
+        window.Click("BtnSearch");
+        await TestApp.WaitUntil(() => !window.Field<bool>("_isSearching") && window.ResultsPanel().Text.Contains("found"));
+    }
+
+    [AvaloniaFact]
+    public async Task ASearchWithNoWords_OrNoFolder_GivesItsWarning()
+    {
+        var window = TestApp.OpenMainWindow();
+        window.FindControl<TextBox>("TextBoxSearchText")!.Text = "";
+        window.Click("BtnSearch");
+        var dialog = await window.Dialog();
+        Assert.Contains(L("WarningEnterSearchWords"), dialog.Texts());
+        dialog.Click(L("AvaloniaOk"));
+
+        window.FindControl<TextBox>("TextBoxSearchText")!.Text = "river";
+        window.Click("BtnSearch");
+        Assert.Contains(L("WarningChooseFolderOrReload"), (await window.Dialog()).Texts());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task EnterInTheSearchBox_Searches()
+    {
+        var (window, folder) = await LoadedWindow();
+        using var _ = folder;
+        var box = window.FindControl<TextBox>("TextBoxSearchText")!;
+        box.Text = "foxes";
+        box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+
+        await TestApp.WaitUntil(() => window.ResultsPanel().Text.Contains("beta.txt"));
+        Assert.DoesNotContain("alpha.txt", window.ResultsPanel().Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AFolderOpenedAgain_LoadsFromTheCache_AndReloadReadsTheDisk()
+    {
+        var (window, folder) = await LoadedWindow();
+        using var _ = folder;
+        Assert.Equal(L("AvaloniaStatusLoadedFilesFrom").Replace("{0}", "2").Replace("{1}", folder.Path), window.Status());
+
+        await window.Call("LoadFolderAsync", folder.Path, false);
+        Assert.Equal(SharedLocalizationManager.GetString("AvaloniaStatusLoadedCachedTextFrom", folder.Path), window.Status());
+        Assert.Equal(2, ValsaTec.App.dicFiles.Count);
+        await Search(window, "foxes");
+        Assert.Contains("beta.txt", window.ResultsPanel().Text);
+
+        folder.File("gamma.txt", "a new file about foxes");
+        await window.Call("LoadFolderAsync", folder.Path, true);
+        Assert.Equal(3, ValsaTec.App.dicFiles.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BackForwardHome_AndZoom()
+    {
+        var (window, folder) = await LoadedWindow();
+        using var _ = folder;
+        await Search(window, "river");
+        var results = window.ResultsPanel().Text;
+
+        window.Click("BtnHome");
+        Assert.Contains("Welcome to TormeRa", window.ResultsPanel().Text);
+        window.Click("BtnBack");
+        Assert.Equal(results, window.ResultsPanel().Text);
+        window.Click("BtnForward");
+        Assert.Contains("Welcome to TormeRa", window.ResultsPanel().Text);
+
+        int zoom = window.ResultsPanel().ZoomPercent;
+        window.Click("BtnZoomIn");
+        Assert.Equal(zoom + 10, window.ResultsPanel().ZoomPercent);
+        window.Click("BtnZoomOut");
+        Assert.Equal(zoom, window.ResultsPanel().ZoomPercent);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ExportWithNoResults_Warns()
+    {
+        var window = TestApp.OpenMainWindow();
+        window.Click("BtnCsvExport");
+        Assert.Contains(L("WarningNoSearchResultsForExport"), (await window.Dialog()).Texts());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task NewSearchTerms_Find_AndTheLog()
+    {
+        var (window, folder) = await LoadedWindow();
+        using var _ = folder;
+        var box = window.FindControl<TextBox>("TextBoxSearchText")!;
+        box.Text = "old words";
+
+        await window.Call("OnFindClick", null, new RoutedEventArgs());
+        Assert.Equal("old words", box.SelectedText);
+        await window.Call("OnNewSearchClick", null, new RoutedEventArgs());
+        Assert.Equal("", box.Text);
+
+        await window.Call("OnViewLogClick", null, new RoutedEventArgs());
+        await TestApp.WaitUntil(() => window.ContextPanel().Text.Contains("channel=direct"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SelectAll_ThenCopy_PutsTheResultsOnTheClipboard()
+    {
+        var (window, folder) = await LoadedWindow();
+        using var _ = folder;
+        await Search(window, "river");
+
+        await window.Call("OnSelectAllClick", null, new RoutedEventArgs());
+        await window.Call("OnCopyClick", null, new RoutedEventArgs());
+
+        var clipboard = TopLevel.GetTopLevel(window)!.Clipboard!;
+        var text = await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(clipboard);
+        Assert.Contains("alpha.txt", text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task StopWithNothingRunning_SaysSo_AndExitCloses()
+    {
+        var window = TestApp.OpenMainWindow();
+        window.Click("BtnStop");
+        Assert.Equal(L("AvaloniaStatusNothingToStop"), window.Status());
+
+        bool closed = false;
+        window.Closed += (_, _) => closed = true;
+        await window.Call("OnExitClick", null, new RoutedEventArgs());
+        Assert.True(closed);
+    }
+}
