@@ -8,6 +8,8 @@ using Avalonia.Threading;
 using ValsaTec;
 
 [assembly: AvaloniaTestApplication(typeof(TormeRa.Tests.App.TestApp))]
+// The interface language and the program's file lists are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TormeRa.Tests.App;
 
@@ -28,9 +30,11 @@ public static class TestApp
     /// <summary>Creates and shows the main window, then lets its Opened work run.</summary>
     public static MainWindow OpenMainWindow()
     {
-        // Each test's window starts as the program does, with the shared file and result lists empty.
+        // Each test's window starts as a first run of the program: no settings, no files, no results.
         ValsaTec.App.dicFiles.Clear();
         ValsaTec.App.searchResult.Clear();
+        if (Directory.Exists(Path.Combine(ConfigHome, "TormeRa")))
+            File.Delete(Path.Combine(ConfigHome, "TormeRa", "settings.json"));
         var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();
@@ -65,6 +69,13 @@ public static class TestApp
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
+    }
+
+    public static async Task<T> WaitFor<T>(Func<T> find) where T : class
+    {
+        T found = null;
+        await WaitUntil(() => (found = find()) != null);
+        return found;
     }
 
     /// <summary>The dialog the window shows on top (message, confirmation, preferences, licence...).</summary>

@@ -3,7 +3,6 @@ using TormeRa.Core.Localization;
 
 namespace TormeRa.Tests.Localization;
 
-[Collection("Localization")]
 public class LocalizationTests : IDisposable
 {
     public void Dispose() => SharedLocalizationManager.Configure("en-US");
