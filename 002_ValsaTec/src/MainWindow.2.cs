@@ -835,7 +835,7 @@ public partial class MainWindow : Window
         // colon in the value is what tells minutes from seconds.
         var elapsedUnit = elapsedTime.Contains(":") ? L("TimeMinutes") : L("TimeSeconds");
 
-        if (fileLoader.MaxFilesReached == 1)
+        if (fileLoader.MaxFilesReached == 1 || fileLoader.isFreeVersionLimitReached)
         {
             if (appLicense == 1)
             {
@@ -858,7 +858,7 @@ public partial class MainWindow : Window
         }
 
         var ready = GetPlatformReadyFreeVersionHtml();
-        if (fileLoader.MaxFilesReached == 1)
+        if (fileLoader.MaxFilesReached == 1 || fileLoader.isFreeVersionLimitReached)
         {
             return ready + htmlLibrary.maxFilesFreeVersion;
         }
