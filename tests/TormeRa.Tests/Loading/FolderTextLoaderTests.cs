@@ -58,14 +58,26 @@ public class FolderTextLoaderTests
         File.Copy(TestDocuments.Path("letter.doc"), Path.Combine(folder.Path, "letter.doc"));
         File.Copy(TestDocuments.Path("letter.doc"), Path.Combine(folder.Path, "writer.wps"));
         File.Copy(TestDocuments.Path("slides.ppt"), Path.Combine(folder.Path, "slides.ppt"));
-        File.Copy(TestDocuments.Path("letter.docx"), Path.Combine(folder.Path, "sub", "nested.docx").Also(d => Directory.CreateDirectory(Path.GetDirectoryName(d))));
+        File.Copy(TestDocuments.Path("slides.pptx"), Path.Combine(folder.Path, "slides.pptx"));
+        TestDocuments.Epub(folder, "book.epub");
+        TestDocuments.Xls(folder, "sheet.xls", "Quarterly figures");
+        TestDocuments.Mht(folder, "page.mht");
+        TestDocuments.Ofd(folder, "doc.ofd");
+        TestDocuments.Xmind(folder, "map.xmind");
+        TestDocuments.Odt(folder, "doc.odt");
+        TestDocuments.Ods(folder, "sheet.ods");
+        TestDocuments.Wav(folder, "song.wav", "Morning Song");
+        TestDocuments.Png(folder, "dot.png");
+        TestDocuments.Wpd(folder, "report.wpd");
+        folder.File("paper.kdh", TestDocuments.Kdh(TestDocuments.Pdf("Cnki article text")));
+        folder.File(Path.Combine("sub", "nested.rtf"), @"{\rtf1\ansi Nested words.\par}");
 
         var result = Loader().Load(Options(folder.Path), null, CancellationToken.None);
         string Text(string name) => result.Files.Single(f => Path.GetFileName(f.filePath) == name).fileContent;
 
         Assert.Empty(_errors);
-        Assert.Equal(10, result.TotalFiles);
-        Assert.Equal(10, result.Files.Count);
+        Assert.Equal(22, result.TotalFiles);
+        Assert.Equal(22, result.Files.Count);
         Assert.Contains("plain words", Text("notes.txt"));
         Assert.Contains("Rich text words", Text("letter.rtf"));
         Assert.Contains("portable document words", Text("report.pdf"));
@@ -76,7 +88,19 @@ public class FolderTextLoaderTests
         Assert.Contains("elephants", Text("letter.doc"));
         Assert.Contains("elephants", Text("writer.wps"));
         Assert.Contains("Slide title text", Text("slides.ppt"));
-        Assert.Contains("elephants", Text("nested.docx"));
+        Assert.Contains("Slide title text", Text("slides.pptx"));
+        Assert.Contains("CppChapter", Text("book.epub"));
+        Assert.Contains("Quarterly figures", Text("sheet.xls"));
+        Assert.Contains("中文测试", Text("page.mht"));
+        Assert.Contains("Invoice", Text("doc.ofd"));
+        Assert.Contains("Central Idea", Text("map.xmind"));
+        Assert.Contains("CellA", Text("doc.odt"));
+        Assert.Contains("Apples", Text("sheet.ods"));
+        Assert.Contains("Morning Song", Text("song.wav"));
+        Assert.Contains("Image Width", Text("dot.png"));
+        Assert.Contains("Quarterly report", Text("report.wpd"));
+        Assert.Contains("Cnki article text", Text("paper.kdh"));
+        Assert.Contains("Nested words", Text("nested.rtf"));
         Assert.False(result.Cancelled);
         Assert.Matches(@"^\d+\.\d$", result.ElapsedTime);
     }
@@ -185,7 +209,3 @@ public class FolderTextLoaderTests
     }
 }
 
-internal static class TestExtensions
-{
-    public static T Also<T>(this T value, Action<T> action) { action(value); return value; }
-}

@@ -36,18 +36,7 @@ public class LegacyReaderTests
     public void Wpd_ReadsDocumentTextWithoutCodes()
     {
         using var folder = new TempFolder();
-        var header = new byte[16];
-        new byte[] { 0xFF, (byte)'W', (byte)'P', (byte)'C' }.CopyTo(header, 0);
-        BitConverter.GetBytes(16).CopyTo(header, 4);
-        header[8] = 1; header[9] = 0x0A; header[10] = 2;
-        var body = new List<byte>();
-        body.AddRange(Encoding.ASCII.GetBytes("Quarterly"));
-        body.Add(0x80);
-        body.AddRange(Encoding.ASCII.GetBytes("report"));
-        body.AddRange(new byte[] { 0xD4, 0x1B, 0x08, 0x00, 0x41, 0x42, 0x1B, 0xD4 }); // a formatting group
-        body.Add(0xCC);
-        body.AddRange(Encoding.ASCII.GetBytes("Next line"));
-        var path = folder.File("report.wpd", header.Concat(body).ToArray());
+        var path = TestDocuments.Wpd(folder, "report.wpd");
 
         var text = new WpdPlainTextReader(LogError).ReadText(path);
 
