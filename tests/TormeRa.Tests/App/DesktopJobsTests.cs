@@ -11,26 +11,11 @@ public class DesktopJobsTests
 {
     private static string L(string key, params object[] args) => SharedLocalizationManager.GetString(key, args);
 
-    private static TempFolder Documents()
-    {
-        var folder = new TempFolder();
-        folder.File("alpha.txt", "The quick brown fox jumps over the lazy dog near the river bank.");
-        folder.File("beta.txt", "A lazy afternoon by the river; no foxes here.");
-        return folder;
-    }
-
-    private static async Task Search(MainWindow window, string words)
-    {
-        window.FindControl<TextBox>("TextBoxSearchText")!.Text = words;
-        window.Click("BtnSearch");
-        await TestApp.WaitUntil(() => !window.Field<bool>("_isSearching") && window.ResultsPanel().Text.Contains("found"));
-    }
-
     [AvaloniaFact]
     public async Task Browse_LoadsThePickedFolder_AndTheRecentFoldersComboOpensItAgain()
     {
-        using var first = Documents();
-        using var second = Documents();
+        using var first = TestApp.Documents();
+        using var second = TestApp.Documents();
         var window = TestApp.OpenMainWindow();
         using var desktop = new DesktopStandIns(window) { PickedFolder = first.Path };
 
@@ -48,7 +33,7 @@ public class DesktopJobsTests
     [AvaloniaFact]
     public async Task ImportedSearchTerms_AreSearched_AndTheResultsExportAsTextAndCsv()
     {
-        using var folder = Documents();
+        using var folder = TestApp.Documents();
         using var elsewhere = new TempFolder();
         var window = TestApp.OpenMainWindow();
         using var desktop = new DesktopStandIns(window) { PickedFile = elsewhere.File("terms.csv", "Terms\nquick brown\nafternoon\n") };
@@ -78,11 +63,11 @@ public class DesktopJobsTests
     [AvaloniaFact]
     public async Task Print_FileAndWebLinks_AndFaq_GoToTheDesktopsOpener()
     {
-        using var folder = Documents();
+        using var folder = TestApp.Documents();
         var window = TestApp.OpenMainWindow();
         using var desktop = new DesktopStandIns(window);
         await window.Call("LoadFolderAsync", folder.Path, false);
-        await Search(window, "river");
+        await window.Search("river");
 
         await window.Call("OnPrintClick", null, new RoutedEventArgs());
         await TestApp.WaitUntil(() => desktop.Opened().Length == 1);

@@ -101,6 +101,23 @@ public static class TestApp
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Two small text files that share the words "lazy" and "river".</summary>
+    public static TempFolder Documents()
+    {
+        var folder = new TempFolder();
+        folder.File("alpha.txt", "The quick brown fox jumps over the lazy dog near the river bank.");
+        folder.File("beta.txt", "A lazy afternoon by the river; no foxes here.");
+        return folder;
+    }
+
+    /// <summary>Types the words and presses Search, then waits for the result page.</summary>
+    public static async Task Search(this MainWindow window, string words)
+    {
+        window.FindControl<TextBox>("TextBoxSearchText")!.Text = words;
+        window.Click("BtnSearch");
+        await WaitUntil(() => !window.Field<bool>("_isSearching") && window.ResultsPanel().Text.Contains("found"));
+    }
+
     public static string Status(this MainWindow window) => window.Field<TextBlock>("_statusText").Text ?? "";
 
     public static ITormeRaHtmlPanel ResultsPanel(this MainWindow window) =>

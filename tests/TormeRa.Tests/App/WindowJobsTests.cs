@@ -12,19 +12,10 @@ public class WindowJobsTests
 
     private static async Task<(MainWindow Window, TempFolder Folder)> LoadedWindow()
     {
-        var folder = new TempFolder();
-        folder.File("alpha.txt", "The quick brown fox jumps over the lazy dog near the river bank.");
-        folder.File("beta.txt", "A lazy afternoon by the river; no foxes here.");
+        var folder = TestApp.Documents();
         var window = TestApp.OpenMainWindow();
         await window.Call("LoadFolderAsync", folder.Path, false);
         return (window, folder);
-    }
-
-    private static async Task Search(MainWindow window, string words)
-    {
-        window.FindControl<TextBox>("TextBoxSearchText")!.Text = words;
-        window.Click("BtnSearch");
-        await TestApp.WaitUntil(() => !window.Field<bool>("_isSearching") && window.ResultsPanel().Text.Contains("found"));
     }
 
     [AvaloniaFact]
@@ -67,7 +58,7 @@ public class WindowJobsTests
         await window.Call("LoadFolderAsync", folder.Path, false);
         Assert.Equal(SharedLocalizationManager.GetString("AvaloniaStatusLoadedCachedTextFrom", folder.Path), window.Status());
         Assert.Equal(2, ValsaTec.App.dicFiles.Count);
-        await Search(window, "foxes");
+        await window.Search("foxes");
         Assert.Contains("beta.txt", window.ResultsPanel().Text);
 
         folder.File("gamma.txt", "a new file about foxes");
@@ -81,7 +72,7 @@ public class WindowJobsTests
     {
         var (window, folder) = await LoadedWindow();
         using var _ = folder;
-        await Search(window, "river");
+        await window.Search("river");
         var results = window.ResultsPanel().Text;
 
         window.Click("BtnHome");
@@ -131,7 +122,7 @@ public class WindowJobsTests
     {
         var (window, folder) = await LoadedWindow();
         using var _ = folder;
-        await Search(window, "river");
+        await window.Search("river");
 
         await window.Call("OnSelectAllClick", null, new RoutedEventArgs());
         await window.Call("OnCopyClick", null, new RoutedEventArgs());
