@@ -207,7 +207,7 @@ public class ClassSearchText
                 .Append(HttpUtility.HtmlEncode(folder)).Append("</a>");
             if (match.File.fileDateModified > DateTime.MinValue)
             {
-                html.Append(" <span class='file-path'>").Append(match.File.fileDateModified.ToString("g", CultureInfo.CurrentCulture)).Append("</span>");
+                html.Append("<span class='file-path'>&nbsp;&nbsp;").Append(match.File.fileDateModified.ToString("g", CultureInfo.CurrentCulture)).Append("</span>");
             }
 
             html.Append("<br>");

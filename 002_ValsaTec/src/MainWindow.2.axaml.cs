@@ -308,6 +308,8 @@ public partial class MainWindow : Window
     {
         if (e.Key == Key.Enter)
         {
+            // Handled here, so the default Search button does not start the same search again.
+            e.Handled = true;
             OnSearchClick(sender, e);
         }
     }
