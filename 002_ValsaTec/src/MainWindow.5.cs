@@ -470,6 +470,11 @@ namespace ValsaTec
                 _appSettings.MaxRecentFolders = DecimalToInt(foldersToSave.Value, 100);
                 _appSettings.SingleFileTimeoutSeconds = DecimalToInt(singleFileTimeout.Value, 15);
                 _appSettings.ReloadLastFolderOnStartup = reloadLastFolderCheck.IsChecked == true;
+                // The search bar's checkbox holds this option, and the next save stores it.
+                if (_checkSearchFileNames != null)
+                {
+                    _checkSearchFileNames.IsChecked = searchFileNamesCheck.IsChecked == true;
+                }
                 _appSettings.IncludeTextFiles = textFilesCheck.IsChecked == true;
                 _appSettings.IncludeRtfFiles = rtfFilesCheck.IsChecked == true;
                 _appSettings.IncludeDocFiles = docFilesCheck.IsChecked == true;

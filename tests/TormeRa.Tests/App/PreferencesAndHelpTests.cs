@@ -28,6 +28,7 @@ public class PreferencesAndHelpTests
         var dialog = await window.Dialog();
 
         dialog.GetLogicalDescendants().OfType<NumericUpDown>().First().Value = 7;
+        dialog.GetLogicalDescendants().OfType<CheckBox>().First(c => (c.Content as string) == L("AvaloniaSearchFileNames")).IsChecked = true;
         var language = dialog.GetLogicalDescendants().OfType<ComboBox>().First(c => c.ItemsSource is IEnumerable<SupportedLanguage>);
         language.SelectedItem = SharedLocalizationManager.SupportedLanguages.Single(l => l.Code == "zh-CN");
         dialog.Click(L("AvaloniaOk"));
@@ -37,12 +38,17 @@ public class PreferencesAndHelpTests
         restart.Click(L("AvaloniaCancel"));
         Assert.Contains("\"MaxFileSizeMb\": 7", SettingsJson());
         Assert.Contains("\"LanguageCode\": \"zh-CN\"", SettingsJson());
-
-        SharedLocalizationManager.Configure("en-US");
+        Assert.Contains("\"SearchInFileNames\": true", SettingsJson());
         dialog.Close();
+        window.Close();
+
+        // The program started again takes the chosen language, and the next load the size limit.
+        window = TestApp.OpenMainWindow(keepSettings: true);
+        Assert.Equal("文件", window.FindControl<MenuItem>("MenuFile")!.Header);
         await window.Call("LoadFolderAsync", folder.Path, false);
         Assert.Equal(7, window.Field<FileLoader>("fileLoader").maxFileSizeMb);
         window.Close();
+        SharedLocalizationManager.Configure("en-US");
     }
 
     [AvaloniaFact]

@@ -28,12 +28,12 @@ public static class TestApp
     }
 
     /// <summary>Creates and shows the main window, then lets its Opened work run.</summary>
-    public static MainWindow OpenMainWindow()
+    public static MainWindow OpenMainWindow(bool keepSettings = false)
     {
         // Each test's window starts as a first run of the program: no settings, no files, no results.
         ValsaTec.App.dicFiles.Clear();
         ValsaTec.App.searchResult.Clear();
-        if (Directory.Exists(Path.Combine(ConfigHome, "TormeRa")))
+        if (!keepSettings && Directory.Exists(Path.Combine(ConfigHome, "TormeRa")))
             File.Delete(Path.Combine(ConfigHome, "TormeRa", "settings.json"));
         var window = new MainWindow();
         window.Show();
