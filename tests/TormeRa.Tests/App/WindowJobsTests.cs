@@ -49,6 +49,35 @@ public class WindowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task TheOptionsBar_ChangesWhatTheNextSearchAndLoadFind()
+    {
+        var (window, folder) = await LoadedWindow();
+        using var _ = folder;
+        CheckBox Check(string name) => window.FindControl<CheckBox>(name)!;
+
+        Check("CheckCaseSensitive").IsChecked = true;
+        await window.Search("Lazy");
+        Assert.Contains("No results found.", window.ResultsPanel().Text);
+        Check("CheckCaseSensitive").IsChecked = false;
+
+        Check("CheckAnyWords").IsChecked = true;
+        await window.Search("foxes quick");
+        Assert.Contains("alpha.txt", window.ResultsPanel().Text);
+        Assert.Contains("beta.txt", window.ResultsPanel().Text);
+        Check("CheckAnyWords").IsChecked = false;
+
+        window.FindControl<ComboBox>("ComboOrderBy")!.SelectedIndex = 2;
+        await window.Search("river");
+        Assert.True(window.ResultsPanel().Text.IndexOf("alpha.txt") < window.ResultsPanel().Text.IndexOf("beta.txt"));
+
+        folder.File(Path.Combine("inner", "gamma.txt"), "river");
+        Check("CheckIncludeSubfolders").IsChecked = false;
+        await window.Call("LoadFolderAsync", folder.Path, true);
+        Assert.Equal(2, ValsaTec.App.dicFiles.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AFolderOpenedAgain_LoadsFromTheCache_AndReloadReadsTheDisk()
     {
         var (window, folder) = await LoadedWindow();
