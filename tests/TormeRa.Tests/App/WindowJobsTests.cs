@@ -163,6 +163,23 @@ public class WindowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task StopWhileReading_StopsTheLoad()
+    {
+        using var folder = new TempFolder();
+        var pdf = TestDocuments.Pdf("page words");
+        for (int i = 0; i < 400; i++) folder.File($"doc{i}.pdf", pdf);
+        var window = TestApp.OpenMainWindow();
+
+        var load = window.Call("LoadFolderAsync", folder.Path, false);
+        window.Click("BtnStop");
+        await load;
+
+        Assert.Equal(L("AvaloniaStatusReadingFilesStopped"), window.Status());
+        Assert.Contains(L("HtmlReadingFilesStopped"), window.ResultsPanel().Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task StopWithNothingRunning_SaysSo_AndExitCloses()
     {
         var window = TestApp.OpenMainWindow();
