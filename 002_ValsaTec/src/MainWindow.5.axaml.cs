@@ -169,7 +169,7 @@ public partial class MainWindow : Window
 
         // TryLoadFolderFromCacheAsync loads the cache only for an entry with this cache key, a
         // file count and format version 6.
-        _settingsService!.AddOrUpdateRecentFolder(
+        _settingsService.AddOrUpdateRecentFolder(
             _appSettings,
             folderPath,
             cacheKey,
@@ -209,6 +209,10 @@ public partial class MainWindow : Window
             Math.Max(fileLoader.filesCount, savedFilesCount),
             GetSecurityScopedBookmarkId(folderPath));
         _settingsService.Save(_appSettings);
-        LogToFile($"Saved {fileCount} files ({totalBytes} bytes) to the cache of {folderPath}.");
+        // A folder loaded from its cache is only recorded again; nothing new was written.
+        if (totalBytes > 0)
+        {
+            LogToFile($"Saved {fileCount} files ({totalBytes} bytes) to the cache of {folderPath}.");
+        }
     }
 }

@@ -91,8 +91,9 @@ public partial class MainWindow
                 return false;
             }
 
-            // The cached files replace the whole file list, and earlier results and keywords are
-            // cleared so they cannot refer to files that are no longer listed.
+            // The cached files refill the shared file list in place, so the loader and the search
+            // engine keep seeing the same list. Earlier results and keywords are cleared so they
+            // cannot refer to files that are no longer listed.
             App.dicFiles.Clear();
             App.dicFiles.AddRange(loadResult.Files);
             searchResult.Clear();
