@@ -479,6 +479,8 @@ public partial class MainWindow : Window
                 ? await TryLoadPreviousFilesForReloadAsync(folderPath, loadOperationToken)
                 : null;
 
+            // The text read now replaces what was saved, so SaveFolderCacheAsync writes it again.
+            frozenFodlerPath = "";
             var loadSucceeded = await LoadFiles(folderPath, loadOperationToken, previousFilesForReload);
             if (!loadSucceeded)
             {

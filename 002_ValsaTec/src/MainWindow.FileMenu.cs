@@ -394,7 +394,7 @@ namespace ValsaTec
                 foreach (var item in _comboFolders.ItemsSource.OfType<RecentFolderDisplayItem>())
                 {
                     // Matches on the real path without regard to case. When nothing matches, a new
-                    // item is selected that is not in ItemsSource.
+                    // item is put at the top of the list and selected.
                     if (string.Equals(item.ActualPath, folderPath, StringComparison.OrdinalIgnoreCase))
                     {
                         _comboFolders.SelectedItem = item;
@@ -403,9 +403,12 @@ namespace ValsaTec
                 }
             }
 
-            _comboFolders.SelectedItem = new RecentFolderDisplayItem(
+            var newItem = new RecentFolderDisplayItem(
                 folderPath,
                 GetFolderDisplayPath(folderPath));
+            // The combo drops a selected item that is not in its list.
+            _comboFolders.ItemsSource = _comboFolders.ItemsSource?.OfType<RecentFolderDisplayItem>().Prepend(newItem).ToList() ?? [newItem];
+            _comboFolders.SelectedItem = newItem;
         }
 
         private void LoadRecentFolders()

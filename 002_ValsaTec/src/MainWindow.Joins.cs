@@ -19,12 +19,15 @@ public partial class MainWindow
 
     private static string GetCurrentAppVersion() => Constants.DisplayVersion;
 
-    /// <summary>The folder's cache key in the recent folders, or a new one when it has none.</summary>
+    /// <summary>
+    /// The folder's cache key in the recent folders, or a new one when it has none: digits only,
+    /// the names that DeleteAllFolderCacheFiles takes for folder cache files.
+    /// </summary>
     private string CacheKeyForFolder(string folderPath)
     {
         var cacheKey = FindRecentFolder(folderPath)?.CacheKey;
         return string.IsNullOrWhiteSpace(cacheKey)
-            ? "folder-" + DateTime.Now.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture)
+            ? DateTime.Now.ToString("yyyyMMddHHmmssfff", System.Globalization.CultureInfo.InvariantCulture)
             : cacheKey;
     }
 

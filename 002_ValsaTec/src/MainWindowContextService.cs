@@ -46,9 +46,9 @@ public partial class MainWindow
 
     /// <summary>
     /// Returns true only when the saved index was loaded and applied. On false, the caller reads
-    /// the folder from disk. A missing entry, zero files, no cache key, or a cache format version
-    /// other than 6 all mean a rebuild; in the last two cases the old cache and its recent-folder
-    /// entry are removed first. Cancellation is rethrown and never treated as a rebuild.
+    /// the folder from disk. A missing entry, zero files, no cache key, a cache format version
+    /// other than 6, or settings that changed since the save all mean a rebuild; for no key or
+    /// another version the old cache and its recent-folder entry are removed first. Cancellation is rethrown and never treated as a rebuild.
     /// </summary>
     private async Task<bool> TryLoadFolderFromCacheAsync(string folderPath, CancellationToken token)
     {
@@ -63,6 +63,43 @@ public partial class MainWindow
             DeleteFolderCache(folderPath);
             ProgressBarStep(1);
             UpdateStatus("Rebuilding cache for " + folderPath + " with live progress. If we don't build cache, every search would take 30-100 seconds, depending on file count.");
+            return false;
+        }
+
+        // Any difference between the stored entry and the current settings rejects the cache, so
+        // the folder is read from disk and saved again. This covers the subfolder flag, every
+        // file-type switch, both size limits and the license state.
+        if (recentFolder.IncludeSubfolders != (_checkIncludeSubfolders?.IsChecked == true) ||
+            recentFolder.IncludeTextFiles != _appSettings.IncludeTextFiles ||
+            recentFolder.IncludeRtfFiles != _appSettings.IncludeRtfFiles ||
+            recentFolder.IncludeDocFiles != _appSettings.IncludeDocFiles ||
+            recentFolder.IncludeDocxFiles != _appSettings.IncludeDocxFiles ||
+            recentFolder.IncludeXlsFiles != _appSettings.IncludeXlsFiles ||
+            recentFolder.IncludeXlsxFiles != _appSettings.IncludeXlsxFiles ||
+            recentFolder.IncludePptFiles != _appSettings.IncludePptFiles ||
+            recentFolder.IncludePptxFiles != _appSettings.IncludePptxFiles ||
+            recentFolder.IncludeOdtFiles != _appSettings.IncludeOdtFiles ||
+            recentFolder.IncludeOdsFiles != _appSettings.IncludeOdsFiles ||
+            recentFolder.IncludeWpdFiles != _appSettings.IncludeWpdFiles ||
+            recentFolder.IncludePdfFiles != _appSettings.IncludePdfFiles ||
+            recentFolder.IncludeWordFiles != _appSettings.IncludeWordFiles ||
+            recentFolder.IncludeEmailFiles != _appSettings.IncludeEmailFiles ||
+            recentFolder.IncludeEpubFiles != _appSettings.IncludeEpubFiles ||
+            recentFolder.IncludeWpsWriterFiles != _appSettings.IncludeWpsWriterFiles ||
+            recentFolder.IncludeWpsSpreadsheetFiles != _appSettings.IncludeWpsSpreadsheetFiles ||
+            recentFolder.IncludeWpsPresentationFiles != _appSettings.IncludeWpsPresentationFiles ||
+            recentFolder.IncludeOfdFiles != _appSettings.IncludeOfdFiles ||
+            recentFolder.IncludeXmindFiles != _appSettings.IncludeXmindFiles ||
+            recentFolder.IncludeCnkiFiles != _appSettings.IncludeCnkiFiles ||
+            recentFolder.IncludeAudioFiles != _appSettings.IncludeAudioFiles ||
+            recentFolder.IncludeVideoFiles != _appSettings.IncludeVideoFiles ||
+            recentFolder.IncludeImageFiles != _appSettings.IncludeImageFiles ||
+            recentFolder.IncludeMediaFiles != _appSettings.IncludeMediaFiles ||
+            recentFolder.MaxFileSizeMb != _appSettings.MaxFileSizeMb ||
+            recentFolder.MaxPdfSizeMb != _appSettings.MaxPdfSizeMb ||
+            recentFolder.FreeLimitMetadataVersion < 1 ||
+            recentFolder.CachedAsFreeVersion != (appLicense == 0))
+        {
             return false;
         }
 

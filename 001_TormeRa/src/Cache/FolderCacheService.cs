@@ -6,8 +6,9 @@ using System.Linq;
 namespace TormeRa.Cache;
 
 /// <summary>
-/// Keeps the extracted text of a folder between runs. A cache is an index file
-/// (&lt;key&gt;.tcache) and its shard files (&lt;key&gt;.&lt;n&gt;.tshard) in the cache directory. Files are
+/// Keeps the extracted text of a folder between runs. A cache is an index file (&lt;key&gt;.txt)
+/// and its shard files (&lt;key&gt;&lt;n in six digits&gt;.txt) in the cache directory, so a key of
+/// digits gives file names of digits, which the program's Clear Recent Folders deletes. Files are
 /// written under temporary names and moved into place, so a cache is never half-written; a
 /// damaged, foreign or outdated cache loads as nothing.
 /// </summary>
@@ -26,12 +27,12 @@ public class FolderCacheService
 
     public string GetCacheFilePath(string cacheDirectory, string cacheKey)
     {
-        return Path.Combine(cacheDirectory, cacheKey + ".tcache");
+        return Path.Combine(cacheDirectory, cacheKey + ".txt");
     }
 
     private static string GetShardPath(string cacheDirectory, string cacheKey, int shard)
     {
-        return Path.Combine(cacheDirectory, cacheKey + "." + shard + ".tshard");
+        return Path.Combine(cacheDirectory, cacheKey + shard.ToString("D6", System.Globalization.CultureInfo.InvariantCulture) + ".txt");
     }
 
     /// <summary>
@@ -120,9 +121,10 @@ public class FolderCacheService
         }
 
         File.Delete(GetCacheFilePath(cacheDirectory, cacheKey));
-        foreach (var shard in Directory.EnumerateFiles(cacheDirectory, cacheKey + ".*.tshard"))
+        // Shards are numbered from 0 without gaps.
+        for (int shard = 0; File.Exists(GetShardPath(cacheDirectory, cacheKey, shard)); shard++)
         {
-            File.Delete(shard);
+            File.Delete(GetShardPath(cacheDirectory, cacheKey, shard));
         }
     }
 

@@ -41,6 +41,8 @@ public class DesktopJobsTests
 
         await window.Call("OnImportClick", null, new RoutedEventArgs());
         await TestApp.WaitUntil(() => window.FindControl<TextBox>("TextBoxSearchText")!.Text == L("ImportedKeywordsLabel"));
+        Assert.Equal(L("ImportedSearchTermsMessage", 2), window.Status());
+        Assert.DoesNotContain("<", window.Status());
         window.Click("BtnSearch");
         await TestApp.WaitUntil(() => window.ResultsPanel().Text.Contains("found"));
         Assert.Contains("alpha.txt", window.ResultsPanel().Text);
@@ -93,6 +95,7 @@ public class DesktopJobsTests
 
         Assert.Equal(50, ValsaTec.App.dicFiles.Count);
         Assert.Contains(L("HtmlMaxFilesFreeVersionText"), window.ResultsPanel().Text);
+        Assert.Contains(L("AvaloniaFilesCounterProcessed", 50, 53) + "<br>", window.ResultsPanel().Text);
         window.Close();
     }
 }

@@ -59,6 +59,8 @@ public class PreferencesAndHelpTests
         var window = TestApp.OpenMainWindow();
         await window.Call("LoadFolderAsync", folder.Path, false);
         Assert.Contains(folder.Path.Replace("\\", "\\\\"), SettingsJson());
+        var cacheKey = window.Field<AvaloniaAppSettings>("_appSettings").RecentFolders[0].CacheKey;
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(TestApp.ConfigHome, "TormeRa"), cacheKey + "*"));
 
         _ = window.Call("OnClearRecentClick", null, new RoutedEventArgs());
         var confirm = await window.Dialog();
@@ -67,6 +69,7 @@ public class PreferencesAndHelpTests
 
         await TestApp.WaitUntil(() => window.Status() == L("AvaloniaStatusRecentFoldersCleared"));
         Assert.DoesNotContain(folder.Path.Replace("\\", "\\\\"), SettingsJson());
+        Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.ConfigHome, "TormeRa"), cacheKey + "*"));
         window.Close();
     }
 

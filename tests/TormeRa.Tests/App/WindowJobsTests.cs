@@ -90,9 +90,18 @@ public class WindowJobsTests
         await window.Search("foxes");
         Assert.Contains("beta.txt", window.ResultsPanel().Text);
 
-        folder.File("gamma.txt", "a new file about foxes");
+        folder.File("gamma.pdf", TestDocuments.Pdf("a new file about foxes"));
         await window.Call("LoadFolderAsync", folder.Path, true);
         Assert.Equal(3, ValsaTec.App.dicFiles.Count);
+        window.Close();
+
+        // The next start opens the text the reload saved, unless a file type was switched off since.
+        window = TestApp.OpenMainWindow(keepSettings: true);
+        await window.Call("LoadFolderAsync", folder.Path, false);
+        Assert.Equal(3, ValsaTec.App.dicFiles.Count);
+        window.Field<AvaloniaAppSettings>("_appSettings").IncludePdfFiles = false;
+        await window.Call("LoadFolderAsync", folder.Path, false);
+        Assert.Equal(SharedLocalizationManager.GetString("AvaloniaStatusLoadedFilesFrom", 2, folder.Path), window.Status());
         window.Close();
     }
 
@@ -176,6 +185,9 @@ public class WindowJobsTests
 
         Assert.Equal(L("AvaloniaStatusReadingFilesStopped"), window.Status());
         Assert.Contains(L("HtmlReadingFilesStopped"), window.ResultsPanel().Text);
+        // Reload reads the folder whose reading was stopped.
+        window.Click("BtnReload");
+        await TestApp.WaitUntil(() => window.Status() == SharedLocalizationManager.GetString("AvaloniaStatusLoadedFilesFrom", 50, folder.Path));
         window.Close();
     }
 

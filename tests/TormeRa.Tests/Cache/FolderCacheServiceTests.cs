@@ -45,7 +45,7 @@ public class FolderCacheServiceTests
         using var folder = new TempFolder();
         var options = new FolderCacheLoadOptions();
         _service.Save(folder.Path, "damaged", Files(3), new FolderCacheSaveOptions());
-        var shard = Directory.GetFiles(folder.Path, "damaged.*.tshard").Single();
+        var shard = Directory.GetFiles(folder.Path).Single(f => f != _service.GetCacheFilePath(folder.Path, "damaged"));
         File.WriteAllBytes(shard, File.ReadAllBytes(shard)[..^6]);
         _service.Save(folder.Path, "foreign", Files(3), new FolderCacheSaveOptions());
         File.WriteAllText(_service.GetCacheFilePath(folder.Path, "foreign"), "{\"json\": true}");

@@ -82,7 +82,7 @@ public class LocalizationTests : IDisposable
 
             Assert.True(Placeholders(english).SetEquals(Placeholders(chinese)), key);
             Assert.Equal(Regex.Matches(english, "<[a-z]+").Count, Regex.Matches(chinese, "<[a-z]+").Count);
-            Assert.Equal(Regex.Matches(english, "<[a-z]+").Count, Regex.Matches(english, "</[a-z]+>").Count);
+            Assert.Equal(Regex.Matches(english, "<(?!br>)[a-z]+").Count, Regex.Matches(english, "</[a-z]+>").Count);
         }
     }
 
