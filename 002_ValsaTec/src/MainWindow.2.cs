@@ -925,7 +925,7 @@ public partial class MainWindow : Window
         }
 
         var elapsedTime = string.IsNullOrWhiteSpace(fileLoader.ElapsedTime) ? "0" : fileLoader.ElapsedTime;
-        var elapsedUnit = elapsedTime.Contains(":") ? "minutes" : "seconds";
+        var elapsedUnit = elapsedTime.Contains(":") ? L("TimeMinutes") : L("TimeSeconds");
         var formattedCount = processedFiles.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture);
         return counter
             + Environment.NewLine

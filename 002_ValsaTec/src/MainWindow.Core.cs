@@ -240,11 +240,7 @@ namespace ValsaTec
                 ctSource = new CancellationTokenSource();
                 cancellationToken = ctSource.Token;
 
-                htmlLibrary = new HtmlLibrary();
                 helpLibrary = new Help();
-
-                htmlHeader = htmlLibrary.GetHtmlHeader();
-                htmlFooter = htmlLibrary.htmlFooter;
 
                 if (_htmlContent != null)
                 {

@@ -517,6 +517,10 @@ namespace ValsaTec
             // Localization must be configured before the theme and any later L() calls produce
             // text.
             SharedLocalizationManager.Configure(_appSettings.LanguageCode);
+            // HtmlLibrary reads its texts when it is made, so it is made in the configured language.
+            htmlLibrary = new HtmlLibrary();
+            htmlHeader = htmlLibrary.GetHtmlHeader();
+            htmlFooter = htmlLibrary.htmlFooter;
             ApplyConfiguredThemeVariant();
             _folderCacheService = new TormeRa.Cache.FolderCacheService(new TormeRa.Cache.FolderCacheSerializer());
 

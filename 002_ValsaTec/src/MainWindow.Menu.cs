@@ -216,10 +216,13 @@ public partial class MainWindow
                 if (_comboOrderBy.Items[i] is ComboBoxItem item) item.Content = orderByValues[i];
             }
 
-            // Re-labelling the items can reset the selection, so the index saved before the loop
-            // is restored here. The clamp keeps it within the three order options; a saved -1
-            // (nothing selected) becomes 0.
+            // The index saved before the loop is selected again through -1, so the shown item
+            // takes its new label; the flag keeps the two changes out of the settings. The clamp
+            // keeps it within the three order options; a saved -1 (nothing selected) becomes 0.
+            _applyingSettingsToControls = true;
+            _comboOrderBy.SelectedIndex = -1;
             _comboOrderBy.SelectedIndex = Math.Clamp(orderIndex, 0, 2);
+            _applyingSettingsToControls = false;
         }
 
         if (_comboSearchMode != null)

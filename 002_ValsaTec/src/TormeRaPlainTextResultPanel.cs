@@ -1295,11 +1295,12 @@ public sealed class TormeRaPlainTextResultPanel : Border
         }
 
         /// <summary>
-        /// Estimates how many characters fit on one line from an assumed average glyph width, not
+        /// Estimates how many average characters fit on one line from an assumed glyph width, not
         /// from measured text, so a wrapped line can run slightly past or stop short of the real
         /// edge. Example: at a layout width of 800 and zoom 100, the usable width is 800 - 20 - 16
         /// = 764 and the average width is max(4.2, 14.5 * 0.46 = 6.67). That gives floor(764 /
-        /// 6.67) = 114 characters. The result is never below 8.
+        /// 6.67) = 114 characters. The result is never below 8. A wide East Asian character is
+        /// about a full font size wide and counts as WideCharacterWidth of them.
         /// </summary>
         private int EstimateCharactersPerLine()
         {
@@ -1309,10 +1310,10 @@ public sealed class TormeRaPlainTextResultPanel : Border
         }
 
         /// <summary>
-        /// Splits one source line into display lines of at most maxCharacters characters. Break
-        /// points come from FindWrapPosition, and whitespace at each break is dropped. An empty
-        /// source line is kept as it is, so blank spacer lines and their height scale survive
-        /// wrapping.
+        /// Splits one source line into display lines at most maxCharacters average characters
+        /// wide, a wide character counting as WideCharacterWidth. Break points come from
+        /// FindWrapPosition, and whitespace at each break is dropped. An empty source line is kept
+        /// as it is, so blank spacer lines and their height scale survive wrapping.
         /// </summary>
         private static void WrapSourceLine(StyledLine sourceLine, int maxCharacters, List<StyledLine> wrapped)
         {
@@ -1324,16 +1325,16 @@ public sealed class TormeRaPlainTextResultPanel : Border
             }
 
             var offset = 0;
-            while (text.Length - offset > maxCharacters)
+            while (CountFittingCharacters(text, offset, maxCharacters) is var fitting && fitting < text.Length - offset)
             {
                 var remainingText = text.Substring(offset);
-                var wrapPosition = FindWrapPosition(remainingText, maxCharacters);
+                var wrapPosition = FindWrapPosition(remainingText, fitting);
                 // FindWrapPosition can return 0 when the only break character is a space at index
-                // 0. Falling back to a hard cut at maxCharacters guarantees the offset advances
-                // and the loop ends.
+                // 0. Falling back to a hard cut at the fitting characters guarantees the offset
+                // advances and the loop ends.
                 if (wrapPosition <= 0)
                 {
-                    wrapPosition = Math.Min(maxCharacters, remainingText.Length);
+                    wrapPosition = Math.Min(fitting, remainingText.Length);
                 }
 
                 var segmentStart = offset;
@@ -1400,6 +1401,41 @@ public sealed class TormeRaPlainTextResultPanel : Border
             }
 
             return limit;
+        }
+
+        /// <summary>
+        /// Width of a wide East Asian character in average characters: a full font size against
+        /// the 0.46 of a font size that EstimateCharactersPerLine assumes.
+        /// </summary>
+        private const double WideCharacterWidth = 1 / 0.46;
+
+        /// <summary>
+        /// Counts the characters from start that fit in maxWidth average characters.
+        /// </summary>
+        private static int CountFittingCharacters(string text, int start, int maxWidth)
+        {
+            double width = 0;
+            for (var i = start; i < text.Length; i++)
+            {
+                width += IsWideCharacter(text[i]) ? WideCharacterWidth : 1;
+                if (width > maxWidth)
+                {
+                    return i - start;
+                }
+            }
+
+            return text.Length - start;
+        }
+
+        /// <summary>
+        /// Hangul, CJK punctuation, kana, ideographs, Yi and full-width forms.
+        /// </summary>
+        private static bool IsWideCharacter(char value)
+        {
+            return (value >= '\u1100' && value <= '\u115F') || (value >= '\u2E80' && value <= '\uA4CF')
+                || (value >= '\uAC00' && value <= '\uD7A3') || (value >= '\uF900' && value <= '\uFAFF')
+                || (value >= '\uFE30' && value <= '\uFE4F') || (value >= '\uFF00' && value <= '\uFF60')
+                || (value >= '\uFFE0' && value <= '\uFFE6');
         }
 
         private static bool IsPreferredHardBreakCharacter(char value)

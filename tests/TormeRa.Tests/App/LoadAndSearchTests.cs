@@ -1,6 +1,9 @@
+using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using ValsaTec;
 
 namespace TormeRa.Tests.App;
@@ -12,10 +15,11 @@ public class LoadAndSearchTests
     {
         using var folder = TestApp.Documents();
         folder.File("gamma.md", "Nothing to see.");
+        folder.File("delta.txt", string.Concat(Enumerable.Repeat("研究人员调查了非洲草原上斑马的迁徙路线以及水源分布对种群数量的影响，并比较了不同季节的结果。", 6)));
         var window = TestApp.OpenMainWindow();
 
         await window.Call("LoadFolderAsync", folder.Path, false);
-        Assert.Equal(3, ValsaTec.App.dicFiles.Count);
+        Assert.Equal(4, ValsaTec.App.dicFiles.Count);
 
         await window.Search("lazy river");
         var results = window.ResultsPanel().Text;
@@ -27,6 +31,15 @@ public class LoadAndSearchTests
         var link = System.Text.RegularExpressions.Regex.Match(results, "href='(tormera://show[^']+)'").Groups[1].Value;
         await window.Call("HandleHtmlLinkAsync", null, System.Net.WebUtility.HtmlDecode(link));
         Assert.Contains("id='selected-context-fragment'", window.ContextPanel().Text.Replace("\"", "'"));
+
+        // Each display line of a Chinese fragment, a character a font size wide, fits the panel.
+        await window.Search("斑马");
+        var surface = ((Visual)window.ResultsPanel()).GetVisualDescendants().First(v => v.GetType().Name == "PlainTextResultSurface" && v.IsVisible);
+        object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
+        var lines = ((Array)Field(surface, "_wrappedLines")).Cast<object>().Select(l => (string)l.GetType().GetProperty("Text")!.GetValue(l)!);
+        var chinese = lines.Where(l => l.Contains('的')).ToList();
+        Assert.True(chinese.Count > 1);
+        Assert.All(chinese, l => Assert.True(l.Count(c => c >= '\u3000') * (double)Field(surface, "_fontSize") <= (double)Field(surface, "_layoutWidth"), l));
         window.Close();
     }
 }

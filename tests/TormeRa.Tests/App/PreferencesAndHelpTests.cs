@@ -22,7 +22,7 @@ public class PreferencesAndHelpTests
     public async Task Preferences_AreSavedAndUsedByTheNextLoad_AndANewLanguageOffersARestart()
     {
         using var folder = new TempFolder();
-        folder.File("a.txt", "words");
+        for (int i = 0; i < 51; i++) folder.File($"f{i}.txt", "words");
         var window = TestApp.OpenMainWindow();
         window.Click("BtnOptions");
         var dialog = await window.Dialog();
@@ -42,11 +42,15 @@ public class PreferencesAndHelpTests
         dialog.Close();
         window.Close();
 
-        // The program started again takes the chosen language, and the next load the size limit.
+        // The program started again takes the chosen language, in its menus, boxes and pages,
+        // and the next load the size limit. A new process starts in English until settings are read.
+        SharedLocalizationManager.Configure("en-US");
         window = TestApp.OpenMainWindow(keepSettings: true);
         Assert.Equal("文件", window.FindControl<MenuItem>("MenuFile")!.Header);
+        Assert.Equal("相关性", window.FindControl<ComboBox>("ComboOrderBy")!.SelectionBoxItem);
         await window.Call("LoadFolderAsync", folder.Path, false);
         Assert.Equal(7, window.Field<FileLoader>("fileLoader").maxFileSizeMb);
+        Assert.Contains(L("HtmlMaxFilesFreeVersionText"), window.ResultsPanel().Text);
         window.Close();
         SharedLocalizationManager.Configure("en-US");
     }
