@@ -151,6 +151,21 @@ public static class TestDocuments
         return folder.File(name, header.Concat(body).ToArray());
     }
 
+    /// <summary>A CAJ file: the magic, an offset chain at byte 20, then bare PDF objects whose
+    /// page names a /Parent (4) above every object there.</summary>
+    public static byte[] Caj(string text)
+    {
+        var content = "BT /F1 12 Tf 40 700 Td (" + text + ") Tj ET";
+        var objects = "1 0 obj\r\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>\r\nendobj\r\n" +
+            "2 0 obj\r\n<< /Length " + content.Length + " >>\r\nstream\r\n" + content + "\r\nendstream\r\nendobj\r\n" +
+            "3 0 obj\r\n<< /Type /Page /Parent 4 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 1 0 R >> >> /Contents 2 0 R >>\r\nendobj\r\n";
+        var caj = new byte[28];
+        Encoding.ASCII.GetBytes("CAJ").CopyTo(caj, 0);
+        BitConverter.GetBytes(24).CopyTo(caj, 20);
+        BitConverter.GetBytes(28).CopyTo(caj, 24);
+        return caj.Concat(Encoding.ASCII.GetBytes(objects)).ToArray();
+    }
+
     /// <summary>A KDH file: a 254-byte header, then the PDF XORed with "FZHMEI".</summary>
     public static byte[] Kdh(byte[] pdf)
     {

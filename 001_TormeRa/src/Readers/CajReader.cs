@@ -236,7 +236,8 @@ namespace TormeRa.Readers
                 throw new InvalidDataException("The CAJ file has no PDF objects.");
             }
 
-            // New objects are numbered above the highest existing one so they never collide.
+            // New objects are numbered above the highest existing one, and above any missing
+            // parent rebuilt under its own number, so they never collide.
             int nextObjectNumber = objects.Keys.Max() + 1;
             int rootPages = AddMissingPageTree(objects, pdf, ref nextObjectNumber);
 
@@ -394,6 +395,7 @@ namespace TormeRa.Readers
                 return roots[0];
             }
 
+            nextNumber = Math.Max(nextNumber, missingRoots.Max() + 1);
             foreach (int number in missingRoots)
             {
                 List<int> children = kids[number];

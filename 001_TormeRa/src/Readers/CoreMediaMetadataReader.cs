@@ -126,6 +126,7 @@ namespace TormeRa.Readers
                             if (propName.Contains("dc:title")) AddUnique("Title", value);
                             else if (propName.Contains("dc:description")) AddUnique("Description", value);
                             else if (propName.Contains("dc:subject") || propName.Contains("keyword")) AddUnique("Keywords", value);
+                            else if (propName.Contains("creatortool")) AddUnique("Software", value);
                             else if (propName.Contains("creator") || propName.Contains("author")) AddUnique("Author", value);
                             else if (propName.Contains("rights") || propName.Contains("copyright")) AddUnique("Copyright", value);
                             else AddUnique(null, value);

@@ -109,7 +109,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public void Caj_HoldingPdf_And_Kdh_AreReadThroughThePdfReader()
+    public void Caj_HoldingPdf_Kdh_And_BareObjects_AreReadThroughThePdfReader()
     {
         using var folder = new TempFolder();
         var pdf = TestDocuments.Pdf("Cnki article text");
@@ -117,6 +117,7 @@ public class ReaderTests
 
         Assert.Contains("Cnki article text", reader.ReadText(folder.File("paper.caj", pdf)));
         Assert.Contains("Cnki article text", reader.ReadText(folder.File("paper.kdh", TestDocuments.Kdh(pdf))));
+        Assert.Contains("Cnki article text", reader.ReadText(folder.File("bare.caj", TestDocuments.Caj("Cnki article text"))));
     }
 
     [Fact]
