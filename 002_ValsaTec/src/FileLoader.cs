@@ -111,15 +111,21 @@ namespace ValsaTec
             elapsedTime = "";
 
             FolderTextLoader loader = new(CreateReaderRegistry(), LogReadingError, LogMessage);
+            FolderLoadResult? result = null;
             Progress<FolderLoadProgress> loadProgress = new(report =>
             {
+                if (result != null)
+                {
+                    return;
+                }
+
                 FilesProcessedCount = report.FilesProcessed;
                 filesCount = report.TotalFiles;
                 progress?.Report(report.Percent);
             });
             // Previous files are reused only when at least one is given; null or an empty list
             // forces every file to be read again.
-            FolderLoadResult result = loader.Load(new FolderLoadOptions
+            result = loader.Load(new FolderLoadOptions
             {
                 FolderPath = folderPath,
                 MaxFiles = maxFiles,
@@ -140,9 +146,9 @@ namespace ValsaTec
             filesCount = result.TotalFiles;
             FilesProcessedCount = result.FilesProcessed;
             _maxFilesReached = result.MaxFilesReached ? 1 : 0;
-            // The loader's result overwrites every counter set by the progress callback, so the
-            // final state comes from the result and not from the last progress report, which may
-            // lag behind.
+            // The loader's result overwrites every counter set by the progress callback, and a
+            // report that arrives after it is ignored, so the final state comes from the result and
+            // not from the last progress report, which may lag behind.
             isFreeVersionLimitReached = result.FreeVersionLimitReached;
             WasLastLoadCancelled = result.Cancelled;
             elapsedTime = result.ElapsedTime;
@@ -193,13 +199,19 @@ namespace ValsaTec
             // maxPdfPages is passed only on this path; 0 is the default used for whole-folder
             // loads.
             FolderTextLoader loader = new(CreateReaderRegistry(maxPdfPages), LogReadingError, LogMessage);
+            FolderLoadResult? result = null;
             Progress<FolderLoadProgress> loadProgress = new(report =>
             {
+                if (result != null)
+                {
+                    return;
+                }
+
                 FilesProcessedCount = report.FilesProcessed;
                 filesCount = report.TotalFiles;
                 progress?.Report(report.Percent);
             });
-            FolderLoadResult result = loader.LoadFiles(candidatePaths, new FolderLoadOptions
+            result = loader.LoadFiles(candidatePaths, new FolderLoadOptions
             {
                 MaxFiles = maxFiles,
                 IsFreeVersion = !_isFullVersion,

@@ -126,10 +126,12 @@ namespace ValsaTec
                 GetChildValue(root, "version", "latestVersion") ??
                 string.Empty;
             var downloadUrl = GetChildValue(linux, "downloadUrl", "linuxDownloadUrl") ??
-                GetChildValue(root, "linuxDownloadUrl", "downloadUrl") ??
+                GetChildValue(root, "linuxDownloadUrl") ??
+                GetChildValue(root, "downloadUrl") ??
                 Constants.LinuxDownloadUrl;
             var instructions = GetChildValue(linux, "instructions", "linuxInstructions") ??
-                GetChildValue(root, "linuxInstructions") ?? string.Empty;
+                GetChildValue(root, "linuxInstructions") ??
+                GetChildValue(root, "instructions") ?? string.Empty;
             return new LinuxUpdateInfo
             {
                 LatestVersion = latestVersion,

@@ -62,22 +62,30 @@ namespace ValsaTec
 
         /// <summary>
         /// Reads by reflection the size of the CGRect type used by the WebView's objc_msgSend
-        /// binding; throws if the interop type or a single matching method is missing.
+        /// binding; gives -1 if the interop type or a single matching method is missing, so the
+        /// diagnostics never stop startup.
         /// </summary>
         public static int GetInitFrameSize()
         {
-            var method = typeof(Avalonia.Controls.NativeWebView).Assembly
-                .GetType("Avalonia.Controls.Macios.Interop.Libobjc", true)!
-                .GetMethods(BindingFlags.Public | BindingFlags.Static);
-            // A method with this name is used first when present; otherwise exactly one
-            // four-parameter overload taking CGRect third must exist.
-            var informed = method.FirstOrDefault(m =>
-                m.Name == "intptr_objc_msgSend_TormeRaCGRect64");
-            var known = informed ?? method.Single(m =>
-                m.Name == "intptr_objc_msgSend" &&
-                m.GetParameters().Length == 4 &&
-                m.GetParameters()[2].ParameterType.Name == "CGRect");
-            return Marshal.SizeOf(known.GetParameters()[2].ParameterType);
+            try
+            {
+                var method = typeof(Avalonia.Controls.NativeWebView).Assembly
+                    .GetType("Avalonia.Controls.Macios.Interop.Libobjc", true)!
+                    .GetMethods(BindingFlags.Public | BindingFlags.Static);
+                // A method with this name is used first when present; otherwise exactly one
+                // four-parameter overload taking CGRect third must exist.
+                var informed = method.FirstOrDefault(m =>
+                    m.Name == "intptr_objc_msgSend_TormeRaCGRect64");
+                var known = informed ?? method.Single(m =>
+                    m.Name == "intptr_objc_msgSend" &&
+                    m.GetParameters().Length == 4 &&
+                    m.GetParameters()[2].ParameterType.Name == "CGRect");
+                return Marshal.SizeOf(known.GetParameters()[2].ParameterType);
+            }
+            catch
+            {
+                return -1;
+            }
         }
 
         public static void Write(string message)

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
 
     private static Bitmap CreateTintedToolbarBitmap(Stream sourceStream, string colorHex)
     {
-        Bitmap source = new(sourceStream);
+        using Bitmap source = new(sourceStream);
         // Renders into a Bgra8888 premultiplied buffer so the loop below can treat every pixel as
         // 4 bytes in B, G, R, A order.
         WriteableBitmap target = new(source.PixelSize, source.Dpi, PixelFormats.Bgra8888, AlphaFormat.Premul);

@@ -894,12 +894,13 @@ public partial class MainWindow : Window
 
     private static string FormatElapsedTime(TimeSpan elapsed)
     {
-        // Minutes is the minutes part of the TimeSpan and not the total, so a span of one hour or
-        // more still takes this branch and the hours are dropped from "mm:ss". Below one minute
-        // the value shows one decimal, for example 4.25 s becomes "4.3".
-        if (elapsed.Minutes >= 1)
+        // From one minute on the value is total minutes and seconds, so one hour and five minutes
+        // shows as "65:00". Below one minute the value shows one decimal, for example 4.25 s
+        // becomes "4.3".
+        if (elapsed.TotalMinutes >= 1)
         {
-            return elapsed.ToString(@"mm\:ss", System.Globalization.CultureInfo.InvariantCulture);
+            return ((int)elapsed.TotalMinutes).ToString("00", System.Globalization.CultureInfo.InvariantCulture)
+                + elapsed.ToString(@"\:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         return Math.Max(0, elapsed.TotalSeconds).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);

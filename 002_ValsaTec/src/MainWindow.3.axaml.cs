@@ -217,8 +217,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Estimated percent for a load whose real progress is unknown, as a piecewise-linear curve
     /// that is continuous and slows over time. It rises 3.2 per second to 44.8 at 14 s, then 1.1
-    /// per second from 45 to 75.8 at 42 s, then 0.28 per second to about 89.8 at 95 s, and after
-    /// that it stays at 90.
+    /// per second from 45 to 75.8 at 42 s, then 0.28 per second from there until it reaches 90 at
+    /// about 92.7 s, and after that it stays at 90.
     /// </summary>
     internal static double GetEstimatedLoadPercent(DateTime startedAtUtc)
     {
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
         }
         if (elapsedSeconds <= 95)
         {
-            return 75 + (elapsedSeconds - 42) * 0.28;
+            return Math.Min(90, 75.8 + (elapsedSeconds - 42) * 0.28);
         }
         return 90;
     }

@@ -38,8 +38,9 @@ public partial class MainWindow : Window
             // Matching runs on the HTML-encoded text, so each word is encoded the same way before
             // escaping; a term such as "a&b" then matches "a&amp;b". Escaping makes every term a
             // literal, and "$&" reinserts the matched text, so the original casing stays in the
-            // output.
-            html = Regex.Replace(html, Regex.Escape(encodedWord), "<span class='searched-word'>$&</span>", RegexOptions.IgnoreCase);
+            // output. A match followed by '>' with no '<' between lies inside a span tag added
+            // for an earlier word, and is skipped.
+            html = Regex.Replace(html, Regex.Escape(encodedWord) + "(?![^<]*>)", "<span class='searched-word'>$&</span>", RegexOptions.IgnoreCase);
         }
 
         return PreserveTextBreaks(html);

@@ -702,9 +702,10 @@ namespace ValsaTec
             Register(nameScope, button, name);
             ToolTip.SetTip(button, toolTip);
 
+            using var iconStream = AssetLoader.Open(new Uri("avares://TormeRa/Assets/SFSymbols/" + iconFile));
             var image = new Image
             {
-                Source = new Bitmap(AssetLoader.Open(new Uri("avares://TormeRa/Assets/SFSymbols/" + iconFile)))
+                Source = new Bitmap(iconStream)
             };
             // A size set on the image itself overrides the 24x24 toolbar style, because a local
             // value wins over a style setter. For example, the text export button passes 22 and

@@ -436,11 +436,11 @@ public partial class MainWindow : Window
         DispatcherTimer? estimatedDownloadTimer = null;
 
         // Closing is refused while an install is running, so Escape or the window's close button
-        // can't dismiss the dialog mid-apply. The error path clears closeBlocked first, so its
-        // Close() goes through.
+        // can't dismiss the dialog mid-apply. The error path clears closeBlocked first, and the
+        // success path sets restartRequested first, so their Close() goes through.
         dialog.Closing += (_, eventArgs) =>
         {
-            if (closeBlocked || installStarted)
+            if ((closeBlocked || installStarted) && !restartRequested)
             {
                 eventArgs.Cancel = true;
                 return;

@@ -42,6 +42,8 @@ public sealed class SpotlightIndexedSearchProvider : IIndexedSearchProvider
 
         using var process = new Process { StartInfo = startInfo };
         process.Start();
+        // Errors are read while the output is, so a full error pipe cannot block mdfind.
+        var errorTask = process.StandardError.ReadToEndAsync();
 
         // Killing mdfind on cancellation ends the output stream, so a pending ReadLineAsync does
         // not wait forever.
@@ -78,7 +80,7 @@ public sealed class SpotlightIndexedSearchProvider : IIndexedSearchProvider
         // nothing was collected.
         if (process.ExitCode != 0 && results.Count == 0)
         {
-            var error = await process.StandardError.ReadToEndAsync().ConfigureAwait(false);
+            var error = await errorTask.ConfigureAwait(false);
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(error) ? "Spotlight search failed." : error.Trim());
         }
 
@@ -101,15 +103,15 @@ public sealed class SpotlightIndexedSearchProvider : IIndexedSearchProvider
     {
         var fullFilePath = Path.GetFullPath(filePath);
         var normalizedFolder = folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        // The trailing separator stops a sibling such as /a/bc from matching folder /a/b. Ordinal
-        // comparison makes the check case-sensitive.
-        if (!fullFilePath.StartsWith(normalizedFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        // The trailing separator stops a sibling such as /a/bc from matching folder /a/b. Case is
+        // ignored, as on a default macOS volume, so /Users/me/docs matches /Users/me/Docs.
+        if (!fullFilePath.StartsWith(normalizedFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return false;
         if (includeSubfolders)
             return true;
 
         // Without subfolders, only files whose parent folder equals the requested one are kept.
-        return string.Equals((Path.GetDirectoryName(fullFilePath) ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), normalizedFolder, StringComparison.Ordinal);
+        return string.Equals((Path.GetDirectoryName(fullFilePath) ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), normalizedFolder, StringComparison.OrdinalIgnoreCase);
     }
 
     private static DateTime? TryGetModifiedTime(string filePath)

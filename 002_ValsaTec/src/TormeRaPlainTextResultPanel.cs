@@ -580,9 +580,9 @@ public sealed class TormeRaPlainTextResultPanel : Border
         }
 
         /// <summary>
-        /// Returns the smallest first-line index that still fills the viewport down to the last
-        /// line, summing variable line heights from the end. It is 0 when all content fits, which
-        /// hides the scroll bar.
+        /// Returns the smallest first-line index whose lines down to the last one fit in the
+        /// viewport, summing variable line heights from the end. It is 0 when all content fits,
+        /// which hides the scroll bar.
         /// </summary>
         public int GetMaxFirstVisibleLine(double viewportHeight)
         {
@@ -595,11 +595,12 @@ public sealed class TormeRaPlainTextResultPanel : Border
             for (var lineIndex = _wrappedLines.Length - 1; lineIndex >= 0; lineIndex--)
             {
                 consumedHeight += GetVisualLineHeight(_wrappedLines[lineIndex]);
-                // Stops on the first line that makes the bottom block at least one viewport high,
-                // so scrolling never leaves blank space below the last line.
+                // Stops on the first line that makes the bottom block at least one viewport high.
+                // When that block is taller than the view, the next line starts it, so the last
+                // line is never cut off.
                 if (consumedHeight >= viewportHeight)
                 {
-                    return lineIndex;
+                    return consumedHeight > viewportHeight ? Math.Min(lineIndex + 1, _wrappedLines.Length - 1) : lineIndex;
                 }
             }
 
@@ -1361,9 +1362,10 @@ public sealed class TormeRaPlainTextResultPanel : Border
 
             var lastSegmentStart = offset;
             var lastSegmentLength = text.Length - lastSegmentStart;
-            // The last segment is trimmed at the start only. The source line was already trimmed
-            // at the end when it was added.
-            TrimSegment(text, ref lastSegmentStart, ref lastSegmentLength, true, false);
+            // The last segment is trimmed at the start only, and only after a break: a line that
+            // fits keeps its indentation and anchor, like a first segment. The source line was
+            // already trimmed at the end when it was added.
+            TrimSegment(text, ref lastSegmentStart, ref lastSegmentLength, offset > 0, false);
             wrapped.Add(sourceLine.Slice(lastSegmentStart, lastSegmentLength));
         }
 
@@ -1893,7 +1895,7 @@ public sealed class TormeRaPlainTextResultPanel : Border
 
         /// <summary>
         /// Help pages use their own tag rules. An id on any opening tag becomes the anchor of the
-        /// next line. An a without href is ignored entirely, so no style is pushed for it.
+        /// next line. An a without href keeps the current style.
         /// Headings, list items and block tags start lines and add spacer lines of reduced height.
         /// TOC links each go on their own line.
         /// </summary>
@@ -1908,13 +1910,21 @@ public sealed class TormeRaPlainTextResultPanel : Border
                 var id = ReadId(tag);
                 if (!string.IsNullOrWhiteSpace(id))
                 {
+                    // Text before a tag that starts a line is flushed first, so the new id goes
+                    // to this element's line and not to the text before it.
+                    if (Regex.IsMatch(lower, @"^<\s*(h2|h3|li|p|div|tr|table)\b"))
+                    {
+                        AddHelpLine(lines, currentRuns, false, ref pendingAnchorId);
+                    }
+
                     pendingAnchorId = id;
                 }
 
-                // Returns before pushing a style, so the matching </a> pops whatever style is on
-                // top instead. That only balances when the stack depth is guarded below.
+                // Pushes a copy of the current style, so the matching </a> pops that copy and not
+                // the enclosing bold or heading style.
                 if (tagName == "a" && string.IsNullOrWhiteSpace(ReadHref(tag)))
                 {
+                    styles.Push(styles.Peek());
                     return;
                 }
             }
@@ -2262,7 +2272,7 @@ public sealed class TormeRaPlainTextResultPanel : Border
 
             if (HasCssClass(className, "file-icon"))
             {
-                return new TextStyle(TextRole.FileIcon, href, imageRole: ImageRole.FileIcon, blockKind: inheritedStyle.BlockKind);
+                return new TextStyle(TextRole.FileIcon, href, GetFileIconKindFromHref(href), ImageRole.FileIcon, inheritedStyle.BlockKind);
             }
 
             if (HasCssClass(className, "fragment") && tagName == "div")
@@ -2413,12 +2423,15 @@ public sealed class TormeRaPlainTextResultPanel : Border
         /// <summary>
         /// Collapses whitespace as HTML does and merges text into the previous run when role and
         /// href match. This keeps run counts low and lets a link be hit-tested as one run. Leading
-        /// space is dropped at the start of a line. Text that is only whitespace is ignored.
+        /// space is dropped at the start of a line. Text that is only whitespace is ignored, except
+        /// one space between two pieces of text.
         /// </summary>
         private static void AddText(List<StyledRun> runs, string text, TextStyle style)
         {
             text = Regex.Replace(text ?? "", @"\s+", " ");
-            if (string.IsNullOrWhiteSpace(text))
+            // Two highlighted words, for example, would otherwise run together.
+            if (string.IsNullOrWhiteSpace(text) &&
+                (text != " " || runs.Count == 0 || IsImageRole(runs[^1].Role) || runs[^1].Text.EndsWith(' ')))
             {
                 return;
             }

@@ -165,7 +165,7 @@ namespace ValsaTec
             {
                 SetHtmlCore(BuildProgressDocument(_pendingProgress.Value));
             }
-            else if (!string.IsNullOrEmpty(_pendingHtml))
+            else if (!_isProgressDocumentActive && !string.IsNullOrEmpty(_pendingHtml))
             {
                 SetHtmlCore(_pendingHtml);
             }
@@ -418,7 +418,7 @@ namespace ValsaTec
                     }
                 }
             }
-            catch
+            catch (JsonException)
             {
                 LinkClicked?.Invoke(this, new TormeRaWebViewLinkClickedEventArgs(body));
             }

@@ -197,11 +197,12 @@ public class FolderTextLoader
         return (long)megabytes * 1024 * 1024;
     }
 
-    /// <summary>"mm:ss" from one minute on, seconds with one decimal below that ("4.3").</summary>
+    /// <summary>Total minutes and seconds ("65:00") from one minute on, seconds with one decimal
+    /// below that ("4.3").</summary>
     private static string FormatElapsedTime(TimeSpan elapsed)
     {
         return elapsed.TotalMinutes >= 1
-            ? elapsed.ToString(@"mm\:ss", CultureInfo.InvariantCulture)
+            ? ((int)elapsed.TotalMinutes).ToString("00", CultureInfo.InvariantCulture) + elapsed.ToString(@"\:ss", CultureInfo.InvariantCulture)
             : elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture);
     }
 }

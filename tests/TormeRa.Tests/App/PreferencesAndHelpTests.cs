@@ -1,10 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TormeRa.Core.Localization;
 using TormeRa.Tests.Licensing;
 using ValsaTec;
@@ -100,6 +103,35 @@ public class PreferencesAndHelpTests
         await window.Call("HandleHtmlLinkAsync", null, "tormera://helpsection?target=section7");
         Assert.Equal(L("AvaloniaStatusHelp"), window.Status());
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void HelpPanel_KeepsIndentsAnchorsAndStyles_AndScrollsToTheWholeLastLine()
+    {
+        var panel = new TormeRaPlainTextResultPanel();
+        var host = new Window { Width = 600, Height = 200, Content = panel };
+        host.Show();
+        panel.SetHelpHtml("<a class='toc-2' id='sub' href='tormera://helpsection?target=s1'>Sub entry</a>" +
+            "<h2><a name='top'></a>Heading</h2>" +
+            string.Concat(Enumerable.Range(1, 30).Select(i => $"<p>Line {i}</p>")));
+        Dispatcher.UIThread.RunJobs();
+
+        var surface = panel.GetVisualDescendants().First(v => v.GetType().Name == "PlainTextResultSurface");
+        object Get(object owner, string name) => (object)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(owner)
+            ?? owner.GetType().GetProperty(name)!.GetValue(owner)!;
+        var lines = ((Array)Get(surface, "_wrappedLines")).Cast<object>().ToList();
+        string Text(int line) => (string)Get(lines[line], "Text");
+        int Find(string id) => (int)surface.GetType().GetMethod("FindElementLine")!.Invoke(surface, new object[] { id })!;
+
+        Assert.Equal("    Sub entry", Text(Find("sub")));
+        var heading = lines.First(l => (string)Get(l, "Text") == "Heading");
+        Assert.All(((Array)Get(heading, "Runs")).Cast<object>(), run => Assert.Equal("Heading2", Get(run, "Role").ToString()));
+
+        var viewport = panel.Bounds.Height;
+        var maxFirst = (int)surface.GetType().GetMethod("GetMaxFirstVisibleLine")!.Invoke(surface, new object[] { viewport })!;
+        var height = surface.GetType().GetMethod("GetVisualLineHeight", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        Assert.True(lines.Skip(maxFirst).Sum(l => (double)height.Invoke(surface, new[] { l })!) <= viewport);
+        host.Close();
     }
 
     [AvaloniaFact]
