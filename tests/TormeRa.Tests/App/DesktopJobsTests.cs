@@ -80,7 +80,8 @@ public class DesktopJobsTests
         await window.Call("HandleHtmlLinkAsync", null, "https://example.org/page");
         await window.Call("OnFaqClick", null, new RoutedEventArgs());
         await TestApp.WaitUntil(() => desktop.Opened().Length == 4);
-        Assert.Equal(new[] { file, "https://example.org/page", SharedLocalizationManager.GetTormeRaUrl("/faq") }, desktop.Opened()[1..]);
+        // Each opener runs on its own, so the order they write down is not fixed.
+        Assert.Equal(new[] { file, "https://example.org/page", SharedLocalizationManager.GetTormeRaUrl("/faq") }.Order(), desktop.Opened()[1..].Order());
         window.Close();
     }
 
