@@ -10,7 +10,7 @@ public class LocalizationTests : IDisposable
     /// <summary>The keys the program's sources pass to L, GetString and the wrappers around them.</summary>
     private static HashSet<string> KeysUsedByTheProgram()
     {
-        var sources = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../002_ValsaTec/src"));
+        var sources = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../ValsaTec"));
         const string wrappers = "L|GetString|SetMenuHeader|SetToolTip|NativeItem|NativeSubMenu|ShowSaveFilePickerAsync|SetLoadedKeywordSearchLabel";
         var calls = new Regex(@"\b(" + wrappers + @")\(((?:(?!\b(?:" + wrappers + @")\()[^;{])*)");
         var keys = new HashSet<string>();
