@@ -40,7 +40,7 @@ namespace ValsaTec
         private string _pendingContextScrollElementId = "";
 
         private AvaloniaAppSettings _appSettings = new();
-        public Dictionary<string, (string FilePath, int FileId)> dicReadedFoldersIds = new();
+        public Dictionary<string, (string FilePath, int FileId)> dicReadFoldersIds = new();
         private string _cacheDirectory = "";
 
         // License management fields

@@ -276,7 +276,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> SaveFolderCacheAsync(string folderPath, CancellationToken token)
     {
-        if (frozenFodlerPath == folderPath && File.Exists(CacheFolderFilePath(folderPath)))
+        if (lastCachedFolderPath == folderPath && File.Exists(CacheFolderFilePath(folderPath)))
         {
             return true;
         }
@@ -303,7 +303,7 @@ public partial class MainWindow
             }
 
             UpdateRecentFolderCacheInfo(folderPath, cacheKey, saveResult.FileCount, saveResult.TotalBytes);
-            frozenFodlerPath = folderPath;
+            lastCachedFolderPath = folderPath;
             return true;
         }
         catch (OperationCanceledException)

@@ -6,8 +6,8 @@ using Velopack;
 namespace ValsaTec;
 
 /// <summary>
-/// Members that the window's code calls under these names and that no other file held: each
-/// does its job through the members that already exist.
+/// Small members that the window's other parts share: the folder cache keys and paths, the
+/// preference tabs' apply bar, the restart prompt and the update download timer.
 /// </summary>
 public partial class MainWindow
 {
@@ -15,7 +15,7 @@ public partial class MainWindow
     private const int INDEX_FOLDER_AT_APP_START = 1;
 
     /// <summary>The folder whose text was last saved to the cache in this session.</summary>
-    private string frozenFodlerPath = "";
+    private string lastCachedFolderPath = "";
 
     private static string GetCurrentAppVersion() => Constants.DisplayVersion;
 

@@ -480,7 +480,7 @@ public partial class MainWindow : Window
                 : null;
 
             // The text read now replaces what was saved, so SaveFolderCacheAsync writes it again.
-            frozenFodlerPath = "";
+            lastCachedFolderPath = "";
             var loadSucceeded = await LoadFiles(folderPath, loadOperationToken, previousFilesForReload);
             if (!loadSucceeded)
             {

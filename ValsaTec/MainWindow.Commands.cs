@@ -902,7 +902,7 @@ public partial class MainWindow : Window
         App.searchResult.Clear();
         classSearchText.searchResult.Clear();
         classSearchText.finalResult = "";
-        dicReadedFoldersIds.Clear();
+        dicReadFoldersIds.Clear();
         // Shared results and counters are all reset at once so that no view shows data from a
         // removed folder.
         fileLoader.filesCount = 0;
