@@ -62,28 +62,28 @@ public partial class MainWindow : Window
         }
 
         return IsDialogDarkThemeActive()
-            ? TormeRaThemePalette.Brush("#242632")
+            ? TormeRaThemePalette.Brush(TormeRaThemePalette.DarkPanelBackground)
             : BrushFromRgb(0xF6, 0xF1, 0xEF);
     }
 
     private static IBrush DialogPrimaryTextBrush()
     {
         return IsDialogDarkThemeActive()
-            ? TormeRaThemePalette.Brush("#F2F2F4")
+            ? TormeRaThemePalette.Brush(TormeRaThemePalette.DarkPrimaryText)
             : BrushFromRgb(0x1C, 0x1C, 0x1E);
     }
 
     private static IBrush DialogSecondaryTextBrush()
     {
         return IsDialogDarkThemeActive()
-            ? TormeRaThemePalette.Brush("#C7CBD6")
+            ? TormeRaThemePalette.Brush(TormeRaThemePalette.DarkSecondaryText)
             : BrushFromRgb(0x2E, 0x2E, 0x30);
     }
 
     private static IBrush DialogBorderBrush()
     {
         return IsDialogDarkThemeActive()
-            ? TormeRaThemePalette.Brush("#3A3D4A")
+            ? TormeRaThemePalette.Brush(TormeRaThemePalette.DarkBorder)
             : BrushFromRgb(0xD8, 0xD8, 0xD8);
     }
 

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             using var stream = AssetLoader.Open(new Uri(iconUri));
             // On dark tabs the icon is tinted to a fixed light grey; otherwise the asset is loaded
             // unchanged.
-            return DarkTabs ? CreateTintedToolbarBitmap(stream, "#AEB3C0") : new Bitmap(stream);
+            return DarkTabs ? CreateTintedToolbarBitmap(stream, TormeRaThemePalette.DarkToolbarIcon) : new Bitmap(stream);
         }
     }
 

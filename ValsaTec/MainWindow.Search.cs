@@ -128,7 +128,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Records the folder at the top of the recent folders with its cache key, file count and the
-    /// settings its text was read with, in format version 6, then saves the settings.
+    /// settings its text was read with, in the current cache format version, then saves the
+    /// settings.
     /// </summary>
     private void UpdateRecentFolderCacheInfo(string folderPath, string cacheKey, int fileCount, long totalBytes)
     {
@@ -168,7 +169,7 @@ public partial class MainWindow : Window
         int savedFilesCount = fileCount;
 
         // TryLoadFolderFromCacheAsync loads the cache only for an entry with this cache key, a
-        // file count and format version 6.
+        // file count and the current cache format version.
         _settingsService.AddOrUpdateRecentFolder(
             _appSettings,
             folderPath,
@@ -202,7 +203,7 @@ public partial class MainWindow : Window
             includeMediaFiles,
             maxFileSizeMb,
             maxPdfSizeMb,
-            6,
+            FolderCacheSerializer.CurrentFormatVersion,
             appLicense == 0,
             fileLoader.isFreeVersionLimitReached,
             fileLoader.MaxFilesReached == 1,

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     private void ApplyTopMenuTextTheme(bool dark)
     {
         IBrush foreground = dark
-            ? TormeRaThemePalette.Brush("#DADCE3")
+            ? TormeRaThemePalette.Brush(TormeRaThemePalette.DarkMenuText)
             : TormeRaThemePalette.Brush("#2A2A2A");
 
         MenuItem?[] menus = [_menuTormeRa, _menuFile, _menuEdit, _menuView, _menuTools, _menuOptions, _menuHelpTop];
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
 
         using Stream assetStream = AssetLoader.Open(new Uri($"avares://TormeRa/Assets/SFSymbols/{iconName}.png"));
         image.Source = dark
-            ? CreateTintedToolbarBitmap(assetStream, "#AEB3C0")
+            ? CreateTintedToolbarBitmap(assetStream, TormeRaThemePalette.DarkToolbarIcon)
             : new Bitmap(assetStream);
     }
 

@@ -58,7 +58,7 @@ public partial class MainWindow
             return false;
         }
 
-        if (string.IsNullOrWhiteSpace(recentFolder.CacheKey) || recentFolder.CacheFormatVersion != 6)
+        if (string.IsNullOrWhiteSpace(recentFolder.CacheKey) || recentFolder.CacheFormatVersion != FolderCacheSerializer.CurrentFormatVersion)
         {
             DeleteFolderCache(folderPath);
             ProgressBarStep(1);
@@ -216,7 +216,7 @@ public partial class MainWindow
     private async Task<IReadOnlyList<FileData>> TryLoadPreviousFilesForReloadAsync(string folderPath, CancellationToken token)
     {
         AvaloniaRecentFolder recentFolder = FindRecentFolder(folderPath);
-        if (recentFolder == null || string.IsNullOrWhiteSpace(recentFolder.CacheKey) || recentFolder.CacheFormatVersion != 6)
+        if (recentFolder == null || string.IsNullOrWhiteSpace(recentFolder.CacheKey) || recentFolder.CacheFormatVersion != FolderCacheSerializer.CurrentFormatVersion)
         {
             return null;
         }
