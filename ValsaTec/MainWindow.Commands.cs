@@ -480,8 +480,7 @@ public partial class MainWindow : Window
             return null;
         }
 
-        var storageProvider = topLevel.StorageProvider;
-        return await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        return await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = L(titleKey),
             SuggestedFileName = suggestedFileName,
